@@ -1,0 +1,15 @@
+namespace InstallersCommonClasses
+{
+    public enum SilentOutcome
+    {
+        /// <summary>
+        /// The numeric values are exit codes, so they must stay stable.
+        /// </summary>
+        Success = 0,
+        Failure = 1,
+        UnsupportedContext = 2,
+        ServiceNotRunning = 3,
+    }
+
+    public enum UninstallRoute { PerUser, ElevatedAllUsers }
+}

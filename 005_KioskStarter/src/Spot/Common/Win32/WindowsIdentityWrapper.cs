@@ -1,0 +1,16 @@
+using Spot.Common.Win32.Entities;
+using System.Security.Principal;
+
+namespace Spot.Common.Win32;
+/// <summary>
+/// Holds a WindowsIdentity built from a raw token so callers can read the account name through an
+/// interface.
+/// </summary>
+public class WindowsIdentityWrapper(nint token) : IWindowsIdentityWrapper
+{
+    /// <summary>
+    /// The identity is built here, so an invalid token makes construction of the wrapper throw.
+    /// </summary>
+    private WindowsIdentity _windowsIdentity = new(token);
+    public string Name => _windowsIdentity.Name;
+}

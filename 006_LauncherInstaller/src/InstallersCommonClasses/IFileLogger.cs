@@ -1,0 +1,7 @@
+namespace InstallersCommonClasses
+{
+    public interface IFileLogger
+    {
+        void WriteLog(string message, bool error);
+    }
+}

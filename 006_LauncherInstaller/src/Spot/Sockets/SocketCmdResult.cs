@@ -1,0 +1,8 @@
+namespace Spot.Sockets
+{
+    public class SocketCmdResult
+    {
+        public string Status;
+        public string Content;
+    }
+}
