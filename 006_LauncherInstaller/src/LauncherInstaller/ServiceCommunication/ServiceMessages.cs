@@ -8,6 +8,7 @@ using System.IO;
 using System.Threading;
 
 using Microsoft.Win32;
+using Spot.Common;
 using Spot.Sockets;
 
 namespace LauncherInstaller.ServiceCommunication

@@ -81,5 +81,10 @@ namespace LauncherInstaller.ServiceCommunication
         {
 
         }
+
+        public void Warning<T>(Exception exception, string messageTemplate, T propertyValue)
+        {
+
+        }
     }
 }

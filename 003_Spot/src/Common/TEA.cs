@@ -1,9 +1,12 @@
 using System;
 using System.Text;
 
-namespace LauncherInstaller.ServiceCommunication
+namespace Spot.Common
 {
-    class TEA
+    /// <summary>
+    /// TEA cipher shared by the service and its clients; the key needs at least 16 bytes.
+    /// </summary>
+    public class TEA : ITEA
     {
         private const int SUGAR = (int)unchecked((int)0x9e3779b9);
         private const int CUPS = 32;
