@@ -218,43 +218,43 @@ namespace SpotWin32Service
 
                 switch ((LauncherServiceCmd)packet.Cmd)
                 {
-                    case LauncherServiceCmd.cCreateTempUser:
+                    case LauncherServiceCmd.CREATE_USER:
                         result = _windowsTempUser.CreateUser(data[1], data[2]);
                         OfficeFix officeFix = new();
                         officeFix.Fix(data[1]);
                         _zoom.ForceShowControlsPanel(data[1]);
                         break;
 
-                    case LauncherServiceCmd.cDeleteTempUser:
+                    case LauncherServiceCmd.DELETE_USER:
                         _ = Task.Run(() => _windowsTempUser.DeleteUser(data[1]));
                         result = true;
                         break;
 
-                    case LauncherServiceCmd.cKeepAlive:
+                    case LauncherServiceCmd.KEEP_ALIVE:
                         result = _kiosk.ProcessKeepAlive(content);
                         break;
 
-                    case LauncherServiceCmd.cClearApp:
+                    case LauncherServiceCmd.CLEAR_APP:
                         result = _clearApp.ProcessRequest(data[1]);
                         break;
 
-                    case LauncherServiceCmd.cReboot:
+                    case LauncherServiceCmd.REBOOT:
                         result = _kiosk.Reboot();
                         break;
 
-                    case LauncherServiceCmd.cSetKioskStarter:
+                    case LauncherServiceCmd.ENABLE_ADMIN:
                         result = _kiosk.UpdateUser(data[1], data[2]);
                         break;
 
-                    case LauncherServiceCmd.cCopyFile:
+                    case LauncherServiceCmd.COPY_FILE:
                         result = CopyFile(data[1], data[2]);
                         break;
 
-                    case LauncherServiceCmd.cLowIntegrity:
+                    case LauncherServiceCmd.SET_LOW_INTEGRITY:
                         result = SetLowIntegrity(data[1]);
                         break;
 
-                    case LauncherServiceCmd.cSetSideloadMode:
+                    case LauncherServiceCmd.SET_SIDELOADMODE:
                         if (data[0] == SetSideloadMessage)
                         {
                             _sideloadMode.Set();
@@ -262,7 +262,7 @@ namespace SpotWin32Service
                         }
                         break;
 
-                    case LauncherServiceCmd.cRestoreSideloadMode:
+                    case LauncherServiceCmd.RESTORE_SIDELOADMODE:
                         if (data[0] == RestoreSideloadMessage)
                         {
                             _sideloadMode.Restore();
@@ -270,27 +270,27 @@ namespace SpotWin32Service
                         }
                         break;
 
-                    case LauncherServiceCmd.cRemoveFiles:
+                    case LauncherServiceCmd.REMOVE_FILES:
                         result = RemoveFiles(data[1], data[2]);
                         break;
 
-                    case LauncherServiceCmd.cRemoveFile:
+                    case LauncherServiceCmd.REMOVE_FILE:
                         result = RemoveFile(data[1]);
                         break;
 
-                    case LauncherServiceCmd.cRemoveDirectory:
+                    case LauncherServiceCmd.REMOVE_FOLDER:
                         result = RemoveDirectory(data[1], Convert.ToBoolean(data[2]));
                         break;
 
-                    case LauncherServiceCmd.cEmptyFolder:
+                    case LauncherServiceCmd.EMPTY_FOLDER:
                         result = EmptyFolder(data[1]);
                         break;
 
-                    case LauncherServiceCmd.cUpdateService:
+                    case LauncherServiceCmd.UPDATE_LAUNCHER_SERVICE:
                         result = _serviceUpdater.Update(data[1]);
                         break;
                     
-                    case LauncherServiceCmd.cProvisionPackages:
+                    case LauncherServiceCmd.PROVISION_PACKAGE:
                         result = _provisionPackage
                             .ProvisionForAllUsers(
                                 data.Length > 0 ? data[0] : null, 
@@ -298,12 +298,12 @@ namespace SpotWin32Service
                             .GetAwaiter().GetResult();
                         break;
 
-                    case LauncherServiceCmd.cCheckPowerCfgDisplayRequest:
+                    case LauncherServiceCmd.CHECK_POWERCFG_REQUESTS:
                         content = CheckPowerCfgDisplayRequest().ToString();
                         result = true;
                         break;
 
-                    case LauncherServiceCmd.cExportEventViewerLogs:
+                    case LauncherServiceCmd.EXPORT_EVENT_LOGS:
                         try
                         {
                             string folder = data[1];
@@ -321,12 +321,12 @@ namespace SpotWin32Service
                         }
                         break;
 
-                    case LauncherServiceCmd.cEnsureBonjourService:
+                    case LauncherServiceCmd.ENSURE_BONJOUR_SERVICE:
                         result = _bonjourServiceHelper.EnsureBonjourService();
                         content = result.ToString();
                         break;
 
-                    case LauncherServiceCmd.cSetDeviceLicense:
+                    case LauncherServiceCmd.SET_DEVICE_LICENSING_VALUE:
                         int delimiterIndex = content.IndexOf('$');
                         string value = delimiterIndex >= 0 ? content.Substring(delimiterIndex + 1) : string.Empty;
                         result = _deviceLicenseRegistry.SetOrDeleteValue(data[0], value);
