@@ -6,7 +6,7 @@ using Spot.Common.WindowsWorkarounds;
 using Spot.Common.Wrappers;
 using Xunit;
 
-namespace Tests.Spot
+namespace Tests.SpotLibrary
 {
     public class RulesTests
     {

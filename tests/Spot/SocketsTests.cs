@@ -8,7 +8,7 @@ using Spot.Common.Wrappers;
 using Spot.Sockets;
 using Xunit;
 
-namespace Tests.Spot
+namespace Tests.SpotLibrary
 {
     public class SocketsTests
     {

@@ -60,7 +60,8 @@ namespace Spot.Common.Win32
 
         public void RebootSystem()
         {
-            Process.Start(new ProcessStartInfo("shutdown", "/r /f /t 0") { CreateNoWindow = true, UseShellExecute = false });
+            string shutdown = System.IO.Path.Combine(Environment.SystemDirectory, "shutdown.exe");
+            Process.Start(new ProcessStartInfo(shutdown, "/r /f /t 0") { CreateNoWindow = true, UseShellExecute = false });
         }
     }
 
