@@ -50,7 +50,7 @@ namespace InstallersCommonClasses
                 directorySecurity.AddAccessRule(accessRule);
                 Directory.SetAccessControl(path, directorySecurity);
             }
-            catch (Exception ex) when (ex is UnauthorizedAccessException or PrivilegeNotHeldException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException or PrivilegeNotHeldException or PlatformNotSupportedException)
             {
                 new Logs("app").WriteLog($"Could not apply Users:Modify grant on '{path}' (no WRITE_DAC; expected on an unelevated, non-owner call — the elevated ServiceInstaller is authoritative): {ex.Message}", false);
             }
@@ -91,8 +91,9 @@ namespace InstallersCommonClasses
 
         private static bool IsProgramDataPath(string path)
         {
+            // Access rules exist on Windows only; elsewhere (Mono) there is nothing to grant.
             string programDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            return path.StartsWith(programDataPath);
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && path.StartsWith(programDataPath);
         }
     }
 }

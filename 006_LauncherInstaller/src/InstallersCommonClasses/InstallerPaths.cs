@@ -19,7 +19,10 @@ namespace InstallersCommonClasses
             return installerTempPath;
         }
 
-        public static string GetSharedSettingsPath(bool createIfNotExists = true)
+        /// <summary>
+        /// isForMachine names the caller's context; the shared folder is the same for both.
+        /// </summary>
+        public static string GetSharedSettingsPath(bool createIfNotExists = true, bool isForMachine = false)
         {
             string sharedSettingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), GartaNex, Launcher);
             if (createIfNotExists)
@@ -27,6 +30,11 @@ namespace InstallersCommonClasses
                 FileSystemPermissions.EnsureDirectoryWithModifyPermissions(sharedSettingsPath);
             }
             return sharedSettingsPath;
+        }
+
+        public static void EnsureInstallerTempFolder()
+        {
+            GetInstallerTempPath();
         }
 
         public static void EnsureSharedSettingsFolder()

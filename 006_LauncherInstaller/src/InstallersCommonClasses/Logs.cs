@@ -20,7 +20,7 @@ namespace InstallersCommonClasses
             _logger = logger;
         }
 
-        public void WriteLog(string message, bool error)
+        public void WriteLog(string message, bool error = false)
         {
             _logger.WriteLog(message + Environment.NewLine, error);
         }
