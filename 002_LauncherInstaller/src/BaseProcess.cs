@@ -18,7 +18,7 @@ namespace LauncherInstaller
 		private static readonly Lazy<IFileLogger> _logger = new Lazy<IFileLogger>(() => { return new FileLogger(AppNameLog); });
 		protected static readonly string APP_NAME = "Launcher";
 		protected static readonly string AppNameLog = "GartanexLauncherInstaller";
-		public static readonly string SERVICE_INSTALL_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\DisplayNoteTechnologies\Launcher";
+		public static readonly string SERVICE_INSTALL_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\GartaNexTechnologies\Launcher";
 		public static readonly string SERVICE_FULL_PATH = SERVICE_INSTALL_PATH + @"\SpotWin32Service.exe";
 		public static readonly string UNINSTALLER_FILE_NAME = "Uninstaller.exe";
 		public static readonly string PACKAGE_INSTALLER_FILE_NAME = "PackageInstaller.exe";

@@ -7,7 +7,8 @@ using Xunit;
 
 namespace Tests.Service
 {
-    public class ServiceCommandsTests : IClassFixture<ServiceFixture>, IDisposable
+    [Collection("service")]
+    public class ServiceCommandsTests : IDisposable
     {
         private readonly ServiceFixture _service;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "spot-service-" + Guid.NewGuid());

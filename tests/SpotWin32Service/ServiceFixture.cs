@@ -16,6 +16,11 @@ namespace Tests.Service
     /// Starts the service as mono-service would, and connects to it as its clients do: the port
     /// from the registry, the Spot socket client and the service's TEA key.
     /// </summary>
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
     public class ServiceFixture : IDisposable
     {
         public const string LauncherKey = @"SOFTWARE\GartaNexTechnologies\Launcher";

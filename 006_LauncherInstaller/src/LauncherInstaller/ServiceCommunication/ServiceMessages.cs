@@ -37,7 +37,7 @@ namespace LauncherInstaller.ServiceCommunication
 
         public ServiceMessages()
         {
-            _tea = new TEA("INSTALLER_KEY_PLACEHOLDER");
+            _tea = new TEA("Please enter here your installer code");
             _serviceListener = new ServiceListener(this);
             _sockets = new SocketServer(new SpotSocketsLoggerWrapper(BaseProcess.Logger), _serviceListener);
         }
