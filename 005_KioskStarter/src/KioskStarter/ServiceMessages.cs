@@ -1,6 +1,5 @@
 using System.Net;
 
-using Spot.Common.Props;
 using Spot.Sockets;
 
 namespace KioskStarter;
@@ -94,7 +93,7 @@ internal class ServiceMessages : IServiceMessages
         var ip = IPAddress.Loopback;
         // A new GUID on each connect gives every attempt its own client id.
         Guid peerGuid = Guid.NewGuid();
-        var bConnected = _sockets.ConnectClient("App-" + peerGuid.ToString(), ip.ToString(), port);
+        _sockets.ConnectClient("App-" + peerGuid.ToString(), ip.ToString(), port);
         _log.Information("SpotService port {port}", port);
     }
 
@@ -110,7 +109,7 @@ internal class ServiceMessages : IServiceMessages
         var cmd = $"KeepAlive${state}${userName}${appName}${alwaysShowTaskBar}";
         // If ServicePeerId is still null because no connection has been made yet, this send has no
         // peer to address.
-        _sockets.Send(ServicePeerId, LauncherServiceCmd.SET_VARIABLES, _tea.Encrypt(cmd), false);
+        _sockets.Send(ServicePeerId, LauncherServiceCmd.KEEP_ALIVE, _tea.Encrypt(cmd), false);
     }
 
     public void Reboot()

@@ -5,7 +5,6 @@ using System.Windows;
 
 using Microsoft.Win32;
 
-using Spot.Common.Sockets;
 using Spot.Common.Win32;
 
 namespace KioskStarter;
@@ -333,7 +332,7 @@ public class Starter : IStarter
                     break;
                 case LauncherErrorAction.RunLauncher:
                     _log.Warning("Starting Launcher again");
-                    _splashScreen.StartSplashScreen();
+                    _splashScreen?.StartSplashScreen();
                     await StartLauncher();
                     break;
                 case LauncherErrorAction.NoAction: //NoAction is only triggered by closing the dialog because the user has opened Launcher manually
