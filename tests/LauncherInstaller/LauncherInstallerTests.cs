@@ -89,16 +89,27 @@ namespace Tests.Installers
             Assert.Equal(UninstallRoute.ElevatedAllUsers, SilentInstallDecision.RouteUninstall(InstallContextKind.Machine, false));
         }
 
+        /// <summary>
+        /// With the service's files in place the detector goes on to compare the package version
+        /// through App, which needs WPF: here that step fails and is logged.
+        /// </summary>
         [Fact]
-        public async Task VersionDetectorNeedsTheServiceFilesToCountTheAppInstalled()
+        public async Task VersionDetectorComparesThePackageOnlyWhenTheServiceFilesAreThere()
         {
             // Mono has no Program Files folder: the service's install path is relative here.
             string servicePath = BaseProcess.SERVICE_INSTALL_PATH;
-            Assert.False(await VersionDetector.IsAppInstalled());
-            Directory.CreateDirectory(servicePath);
+            string logged = string.Empty;
+            ((FileLogger)BaseProcess.Logger).LogMessageEvHandler += (sender, message) => logged += message;
             try
             {
                 Assert.False(await VersionDetector.IsAppInstalled());
+                Directory.CreateDirectory(servicePath);
+                Assert.False(await VersionDetector.IsAppInstalled());
+                Assert.DoesNotContain("AppInstalled exception", logged);
+
+                File.WriteAllText(Path.Combine(servicePath, "SpotWin32Service.exe"), "service");
+                Assert.False(await VersionDetector.IsAppInstalled());
+                Assert.Contains("AppInstalled exception", logged);
             }
             finally
             {
