@@ -111,12 +111,15 @@ namespace Tests.Service
 
         private class Processes : ISystemProcesses
         {
-            public string Running;
+            /// <summary>
+            /// KioskStarter runs for this many checks, then stops.
+            /// </summary>
+            public int KioskStarterChecks;
             public void Start(string file) { }
             public void Start(string file, string args) { }
             public void Start(System.Diagnostics.ProcessStartInfo startInfo) { }
             public ISystemProcess[] GetProcessesByName(string processName) =>
-                processName == Running ? new ISystemProcess[] { new SystemProcess(System.Diagnostics.Process.GetCurrentProcess()) } : new ISystemProcess[0];
+                processName == "KioskStarter" && KioskStarterChecks-- > 0 ? new ISystemProcess[] { new SystemProcess(System.Diagnostics.Process.GetCurrentProcess()) } : new ISystemProcess[0];
             public ISystemProcess[] GetProcesses() => new ISystemProcess[0];
             public int Id(ISystemProcess process) => 0;
             public string GetCurrentUser() => null;
@@ -140,7 +143,7 @@ namespace Tests.Service
             {
                 var key = new FakeRegistryKey();
                 key.Values["Shell"] = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\GartaNexTechnologies\\Launcher\\KioskStarter.exe";
-                var processes = new Processes { Running = "KioskStarter" };
+                var processes = new Processes { KioskStarterChecks = 3 };
                 var kiosk = new Kiosk();
                 var checker = new KioskStarterChecker(new LoggedOnUser(), key, processes, kiosk, new SystemFile());
                 var ticks = new List<bool>();
@@ -150,7 +153,6 @@ namespace Tests.Service
                     lock (ticks)
                     {
                         ticks.Add(restarted);
-                        if (ticks.Count == 3) processes.Running = null;
                         if (!restarted) done.Set();
                     }
                 };
