@@ -1,3 +1,4 @@
+// Stand-in for the WPFCustomMessageBox NuGet package, which is not served here (see README).
 using System.Windows;
 
 namespace WPFCustomMessageBox
