@@ -7,7 +7,7 @@ using Serilog;
 namespace SpotWin32Service.Clear
 {
     /// <summary>
-    /// Runs an Appx cmdlet script in Windows PowerShell, passed as an encoded command.
+    /// Runs Appx cmdlets in Windows PowerShell, passed as an encoded command.
     /// </summary>
     internal static class AppxPowerShell
     {
@@ -20,10 +20,14 @@ namespace SpotWin32Service.Clear
         }
 
         /// <summary>
-        /// Returns the script's exit code; its output is logged when it fails.
+        /// Runs the commands, which may exit early with their own code; an error they throw exits
+        /// with 1. Returns the exit code, and logs the output when it is not 0.
         /// </summary>
-        public static int Run(string script, ILogger log)
+        public static int Run(string commands, ILogger log)
         {
+            string script = "try {" + Environment.NewLine + commands + Environment.NewLine +
+                "} catch { Write-Output $_; exit 1 }" + Environment.NewLine +
+                "exit 0";
             string powerShellPath = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
             string encodedScript = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
             using (Process powerShell = Process.Start(new ProcessStartInfo

@@ -15,13 +15,10 @@ namespace SpotWin32Service.Clear
             _log.Information("ClearApp({PackageName})", packageName);
             try
             {
-                string script = "try {" + Environment.NewLine +
-                    $"  $pkgs = @(Get-AppxPackage -AllUsers -Name {AppxPowerShell.Quote(packageName)}){Environment.NewLine}" +
+                string commands = $"  $pkgs = @(Get-AppxPackage -AllUsers -Name {AppxPowerShell.Quote(packageName)}){Environment.NewLine}" +
                     "  if ($pkgs.Count -eq 0) { exit 1 }" + Environment.NewLine +
-                    "  foreach ($p in $pkgs) { $p | Reset-AppxPackage -ErrorAction Stop }" + Environment.NewLine +
-                    "} catch { Write-Output $_; exit 1 }" + Environment.NewLine +
-                    "exit 0";
-                return AppxPowerShell.Run(script, _log) == 0;
+                    "  foreach ($p in $pkgs) { $p | Reset-AppxPackage -ErrorAction Stop }";
+                return AppxPowerShell.Run(commands, _log) == 0;
             }
             catch (Exception ex)
             {

@@ -39,11 +39,8 @@ namespace SpotWin32Service.Clear
 
             try
             {
-                string script = "try {" + Environment.NewLine +
-                    $"  Add-AppxProvisionedPackage -Online -PackagePath {AppxPowerShell.Quote(packagePath)} -SkipLicense -ErrorAction Stop | Out-Null{Environment.NewLine}" +
-                    "} catch { Write-Output $_; exit 1 }" + Environment.NewLine +
-                    "exit 0";
-                if (await Task.Run(() => AppxPowerShell.Run(script, _log)) != 0)
+                string commands = $"  Add-AppxProvisionedPackage -Online -PackagePath {AppxPowerShell.Quote(packagePath)} -SkipLicense -ErrorAction Stop | Out-Null";
+                if (await Task.Run(() => AppxPowerShell.Run(commands, _log)) != 0)
                 {
                     return false;
                 }
