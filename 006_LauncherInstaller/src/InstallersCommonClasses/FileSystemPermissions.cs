@@ -36,6 +36,11 @@ namespace InstallersCommonClasses
 
         private static void GrantUsersModify(string path)
         {
+            if (!HasAccessRules)
+            {
+                return;
+            }
+
             try
             {
                 DirectorySecurity directorySecurity = Directory.GetAccessControl(path);
@@ -50,7 +55,7 @@ namespace InstallersCommonClasses
                 directorySecurity.AddAccessRule(accessRule);
                 Directory.SetAccessControl(path, directorySecurity);
             }
-            catch (Exception ex) when (ex is UnauthorizedAccessException or PrivilegeNotHeldException or PlatformNotSupportedException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException or PrivilegeNotHeldException)
             {
                 new Logs("app").WriteLog($"Could not apply Users:Modify grant on '{path}' (no WRITE_DAC; expected on an unelevated, non-owner call — the elevated ServiceInstaller is authoritative): {ex.Message}", false);
             }
@@ -74,7 +79,7 @@ namespace InstallersCommonClasses
 
         private static void SetFileModifyPermissions(string filePath)
         {
-            if (IsProgramDataPath(filePath))
+            if (HasAccessRules && IsProgramDataPath(filePath))
             {
                 FileInfo fileInfo = new FileInfo(filePath);
                 FileSecurity fileSecurity = fileInfo.GetAccessControl();
@@ -89,11 +94,15 @@ namespace InstallersCommonClasses
             }
         }
 
+        /// <summary>
+        /// Access rules exist on Windows only; elsewhere (Mono) there is nothing to grant.
+        /// </summary>
+        private static bool HasAccessRules => Environment.OSVersion.Platform == PlatformID.Win32NT;
+
         private static bool IsProgramDataPath(string path)
         {
-            // Access rules exist on Windows only; elsewhere (Mono) there is nothing to grant.
             string programDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            return Environment.OSVersion.Platform == PlatformID.Win32NT && path.StartsWith(programDataPath);
+            return path.StartsWith(programDataPath);
         }
     }
 }
