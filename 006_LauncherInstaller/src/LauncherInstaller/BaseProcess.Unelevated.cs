@@ -1,3 +1,4 @@
+using Spot.Common.Win32;
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -7,7 +8,6 @@ namespace LauncherInstaller
 {
     public partial class BaseProcess
     {
-        private const uint PROCESS_QUERY_INFORMATION = 0x0400;
         private const uint TOKEN_ASSIGN_PRIMARY = 0x0001;
         private const uint TOKEN_DUPLICATE = 0x0002;
         private const uint TOKEN_QUERY = 0x0008;
@@ -53,12 +53,6 @@ namespace LauncherInstaller
         [DllImport("user32.dll")]
         private static extern IntPtr GetShellWindow();
 
-        [DllImport("user32.dll", SetLastError = true)]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
 
@@ -73,9 +67,6 @@ namespace LauncherInstaller
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetExitCodeProcess(IntPtr process, out uint exitCode);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr handle);
 
         public static void WriteLog(string message)
         {
@@ -92,13 +83,13 @@ namespace LauncherInstaller
             IntPtr shellProcess = IntPtr.Zero, shellToken = IntPtr.Zero, token = IntPtr.Zero;
             try
             {
-                GetWindowThreadProcessId(GetShellWindow(), out uint shellProcessId);
+                WindowsApiWrapper.GetWindowThreadProcessId(GetShellWindow(), out uint shellProcessId);
                 if (shellProcessId == 0)
                 {
                     throw new InvalidOperationException("No desktop shell is running to start an unelevated process from");
                 }
 
-                shellProcess = OpenProcess(PROCESS_QUERY_INFORMATION, false, shellProcessId);
+                shellProcess = WindowsApiWrapper.OpenProcess(WindowsApiWrapper.ProcessAccessFlags.QueryInformation, false, (int)shellProcessId);
                 if (shellProcess == IntPtr.Zero || !OpenProcessToken(shellProcess, TOKEN_DUPLICATE, out shellToken) ||
                     !DuplicateTokenEx(shellToken, TOKEN_QUERY | TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_ADJUST_DEFAULT | TOKEN_ADJUST_SESSIONID,
                         IntPtr.Zero, SecurityImpersonation, TokenPrimary, out token))
@@ -121,8 +112,8 @@ namespace LauncherInstaller
                 }
                 finally
                 {
-                    CloseHandle(process.hThread);
-                    CloseHandle(process.hProcess);
+                    WindowsApiWrapper.CloseHandle(process.hThread);
+                    WindowsApiWrapper.CloseHandle(process.hProcess);
                 }
             }
             finally
@@ -131,7 +122,7 @@ namespace LauncherInstaller
                 {
                     if (handle != IntPtr.Zero)
                     {
-                        CloseHandle(handle);
+                        WindowsApiWrapper.CloseHandle(handle);
                     }
                 }
             }

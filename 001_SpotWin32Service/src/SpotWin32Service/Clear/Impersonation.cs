@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using Spot.Common.Win32;
 
 namespace SpotWin32Service.Clear
 {
@@ -45,9 +46,6 @@ namespace SpotWin32Service.Clear
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool DuplicateToken(IntPtr existingTokenHandle, int impersonationLevel, out IntPtr duplicateTokenHandle);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr handle);
-
         public IDisposable ImpersonateCurrentUser()
         {
             Process explorer = Process.GetProcessesByName(ExplorerProcessName).FirstOrDefault();
@@ -75,12 +73,12 @@ namespace SpotWin32Service.Clear
                 }
                 finally
                 {
-                    CloseHandle(duplicate);
+                    WindowsApiWrapper.CloseHandle(duplicate);
                 }
             }
             finally
             {
-                CloseHandle(token);
+                WindowsApiWrapper.CloseHandle(token);
             }
         }
 
