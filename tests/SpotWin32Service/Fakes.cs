@@ -23,7 +23,11 @@ namespace Tests.Service
         public void Close() { }
         public void DeleteValue(string name, bool throwOnMissingValue) => Values.Remove(name);
         public IRegistryKey CreateOrOpenSubKey(string subkey, bool writable) => this;
-        public IRegistryKey OpenSubKey(string subkey, bool writable) => this;
+        /// <summary>
+        /// When set, OpenSubKey finds no subkey, as for a key that does not exist.
+        /// </summary>
+        public bool SubKeysAbsent;
+        public IRegistryKey OpenSubKey(string subkey, bool writable) => SubKeysAbsent ? null : this;
         public void DeleteSubKey(string subkey) { }
         public string[] GetSubKeyNames() => Values.Keys.ToArray();
         public IRegistryKey GetHKLocalMachine() => this;

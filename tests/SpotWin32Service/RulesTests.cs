@@ -73,6 +73,22 @@ namespace Tests.Service
         }
 
         [Fact]
+        public void RegistryKeySetAndSaveWithoutCreatingPathWritesOnlyWhereTheKeyExists()
+        {
+            var key = new FakeRegistryKey { SubKeysAbsent = true };
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var registry = new RegistryKeySetAndSave(key, new SystemFile(), new LoggedOnUser(), null, null,
+                new Location { ExecutingAssemblyLocation = Path.Combine(folder, "service.exe") }, null, null);
+
+            registry.Set("Identity", "DisableAADWAM", 1, "", shouldCreatePath: false);
+            Assert.Empty(key.Values);
+
+            key.SubKeysAbsent = false;
+            registry.Set("Identity", "DisableAADWAM", 1, "", shouldCreatePath: false);
+            Assert.Equal(1, key.Values["DisableAADWAM"]);
+        }
+
+        [Fact]
         public void KeyMapperBuildsTheScancodeMap()
         {
             var mapper = new KeyMapper();

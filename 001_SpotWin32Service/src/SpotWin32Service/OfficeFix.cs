@@ -32,10 +32,10 @@ namespace SpotWin32Service
             {
                 // shouldCreatePath is false, so the values are written only where the Office 16.0
                 // Identity key already exists.
-                _registrySetAndSave.Set(REG_KEY, REG_REF_KEY_ADAL, REG_KEY_VALUE, userName, local: false);
+                _registrySetAndSave.Set(REG_KEY, REG_REF_KEY_ADAL, REG_KEY_VALUE, userName, shouldCreatePath: false);
                 // Both values are set to 1 so Office falls back to its older sign-in method; if
                 // the first write throws, the second is skipped.
-                _registrySetAndSave.Set(REG_KEY, REG_REF_KEY_AADWAM, REG_KEY_VALUE, userName, local: false);
+                _registrySetAndSave.Set(REG_KEY, REG_REF_KEY_AADWAM, REG_KEY_VALUE, userName, shouldCreatePath: false);
             }
             catch (Exception e)
             {

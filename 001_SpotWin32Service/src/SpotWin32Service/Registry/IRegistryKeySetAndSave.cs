@@ -7,7 +7,7 @@ namespace SpotWin32Service.Registry
     /// </summary>
     public interface IRegistryKeySetAndSave
     {
-        void Set(string path, string key, int value, string userName, bool local = false);
+        void Set(string path, string key, int value, string userName, bool local = false, bool shouldCreatePath = true);
 
         void Unset(string path, string key, int value, int defaultValue, string userName, bool local = false);
 

@@ -134,7 +134,7 @@ namespace SpotWin32Service.Registry
             return _sid;
         }
 
-        public void Set(string path, string key, int value, string userName, bool local = false)
+        public void Set(string path, string key, int value, string userName, bool local = false, bool shouldCreatePath = true)
         {
             _log.Debug($"Set key value path: {path}, key: {key}, value: {value}, userName: {userName}, local: {local}");
 
@@ -145,7 +145,8 @@ namespace SpotWin32Service.Registry
             {
                 if (local)
                 {
-                    wk = _registryFactory.GetHKLocalMachine().CreateOrOpenSubKey(path, true);
+                    var machine = _registryFactory.GetHKLocalMachine();
+                    wk = shouldCreatePath ? machine.CreateOrOpenSubKey(path, true) : machine.OpenSubKey(path, true);
                 }
                 else
                 {
@@ -159,9 +160,10 @@ namespace SpotWin32Service.Registry
 
                     try
                     {
-                        // If this fails, wk stays null and the inner block below throws a null
-                        // reference, which is caught and logged.
-                        wk = key1.CreateOrOpenSubKey(path1, true);
+                        // If this fails, or shouldCreatePath is false and the key is absent, wk
+                        // stays null and the inner block below throws a null reference, which is
+                        // caught and logged, so nothing is written.
+                        wk = shouldCreatePath ? key1.CreateOrOpenSubKey(path1, true) : key1.OpenSubKey(path1, true);
                     }
                     catch (Exception ex)
                     {

@@ -361,13 +361,13 @@ namespace SpotWin32Service.Users
         }
 
         /// <summary>
-        /// Polls whether the profile is loaded. With the defaults that is up to 10 checks 500 ms
+        /// Polls until the profile is no longer loaded. With the defaults that is up to 10 checks 500 ms
         /// apart, about 5 seconds.
         /// </summary>
         private async Task<bool> WaitForUnloadUserProfile(string UserName, int numberOfRetries = 10, int delayOnRetries = 500)
         {
             return await _utils.InsistentBoolAction(
-                () => { return _queryWindowsObject.IsProfileLoaded(UserName); }, 
+                () => !_queryWindowsObject.IsProfileLoaded(UserName),
                 numberOfRetries, 
                 delayOnRetries
             );
