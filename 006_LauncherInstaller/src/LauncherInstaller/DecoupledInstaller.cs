@@ -1,23 +1,23 @@
+using System.Diagnostics;
+
 namespace LauncherInstaller
 {
     /// <summary>
-    /// Which flavour this build is. The default build is the combined installer, which installs
-    /// both the service and the app; a build with DECOUPLED_INSTALLER_APP or
-    /// DECOUPLED_INSTALLER_SERVICE defined installs only that half.
+    /// Which flavour this run is, told from the running exe's name as the service's
+    /// KioskStarterChecker tells them: 02_LauncherInstaller_app_… installs only the app,
+    /// 01_LauncherInstaller_service_… only the service, and any other name (LauncherInstaller_…)
+    /// is the combined installer, which installs both.
     /// </summary>
     internal static class DecoupledInstaller
     {
-#if DECOUPLED_INSTALLER_APP
-        public static readonly bool IsDecoupledInstallerApp = true;
-#else
-        public static readonly bool IsDecoupledInstallerApp = false;
-#endif
+        private const string AppPreffix = "02_LauncherInstaller_app_";
+        private const string ServicePreffix = "01_LauncherInstaller_service_";
 
-#if DECOUPLED_INSTALLER_SERVICE
-        public static readonly bool IsDecoupledInstallerService = true;
-#else
-        public static readonly bool IsDecoupledInstallerService = false;
-#endif
+        private static readonly string ProcessName = Process.GetCurrentProcess().ProcessName;
+
+        public static readonly bool IsDecoupledInstallerApp = ProcessName.StartsWith(AppPreffix);
+
+        public static readonly bool IsDecoupledInstallerService = ProcessName.StartsWith(ServicePreffix);
 
         public static bool IsDecoupledInstaller => IsDecoupledInstallerApp || IsDecoupledInstallerService;
     }

@@ -83,6 +83,12 @@ namespace LauncherInstaller
 
         private async void Uninstall_Click(object sender, RoutedEventArgs e)
         {
+            if (Convert.ToBoolean(App.KioskMode))
+            {
+                BaseProcess.WriteLog("Uninstall process aborted. Error message: Uninstall not allowed in Kiosk Mode", true);
+                return;
+            }
+
             IsBusy = true;
             IsInstalled = !await App.UninstallProcess.Uninstall();
             IsBusy = false;
