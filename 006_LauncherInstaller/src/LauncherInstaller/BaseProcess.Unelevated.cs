@@ -54,9 +54,6 @@ namespace LauncherInstaller
         private static extern IntPtr GetShellWindow();
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool DuplicateTokenEx(IntPtr existingToken, uint desiredAccess, IntPtr tokenAttributes, int impersonationLevel, int tokenType, out IntPtr newToken);
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -90,7 +87,7 @@ namespace LauncherInstaller
                 }
 
                 shellProcess = WindowsApiWrapper.OpenProcess(WindowsApiWrapper.ProcessAccessFlags.QueryInformation, false, (int)shellProcessId);
-                if (shellProcess == IntPtr.Zero || !OpenProcessToken(shellProcess, TOKEN_DUPLICATE, out shellToken) ||
+                if (shellProcess == IntPtr.Zero || !WindowsApiWrapper.OpenProcessToken(shellProcess, TOKEN_DUPLICATE, out shellToken) ||
                     !DuplicateTokenEx(shellToken, TOKEN_QUERY | TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_ADJUST_DEFAULT | TOKEN_ADJUST_SESSIONID,
                         IntPtr.Zero, SecurityImpersonation, TokenPrimary, out token))
                 {

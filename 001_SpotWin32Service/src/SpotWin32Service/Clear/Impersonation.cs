@@ -41,9 +41,6 @@ namespace SpotWin32Service.Clear
         }
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool DuplicateToken(IntPtr existingTokenHandle, int impersonationLevel, out IntPtr duplicateTokenHandle);
 
         public IDisposable ImpersonateCurrentUser()
@@ -54,7 +51,7 @@ namespace SpotWin32Service.Clear
                 throw new CannotFindExplorerException();
             }
 
-            if (!OpenProcessToken(explorer.Handle, TOKEN_QUERY | TOKEN_DUPLICATE, out IntPtr token))
+            if (!WindowsApiWrapper.OpenProcessToken(explorer.Handle, TOKEN_QUERY | TOKEN_DUPLICATE, out IntPtr token))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
