@@ -16,7 +16,7 @@ namespace Spot.Common.Exceptions
         ERROR_BAD_PROFILE = 1206,
         ERROR_BAD_PROVIDER = 1204,
         ERROR_BAD_USERNAME = 2202,
-        ERROR_BUSY = 142,
+        ERROR_BUSY = 170,
         ERROR_CANCELLED = 1223,
         ERROR_CANNOT_OPEN_PROFILE = 1205,
         ERROR_DEVICE_ALREADY_REMEMBERED = 1202,
