@@ -88,6 +88,69 @@ namespace Tests.Service
             Assert.Equal(1, key.Values["DisableAADWAM"]);
         }
 
+        private class ProfileFiles : ISystemFile
+        {
+            public bool FileExists(string path) => path.EndsWith("NTUSER.DAT");
+            public void Delete(string path) { }
+            public string ReadAllText(string path) => "0";
+            public void Copy(string sourceFileName, string destFileName, bool overwrite) { }
+            public void WriteToStream(string path, string text) { }
+            public void SetIsReadOnly(string path, bool isReadOnly) { }
+        }
+
+        private class Commands : IProcessRunCommand
+        {
+            public readonly List<string> Lines = new List<string>();
+            public string WriteLine(string cmd, bool customEncoding = false)
+            {
+                Lines.Add(cmd);
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// One account, Launcher_a; profiles stay loaded for a second after the first check.
+        /// </summary>
+        private class Accounts : IQueryWindowsObjects
+        {
+            private System.Diagnostics.Stopwatch _firstCheck;
+            public string GetSidByUserName(string userName) => userName == "Launcher_a" ? "S-1-5-21-7" : throw new InvalidOperationException("No such account");
+            public string GetUserNameBySid(string sid) => null;
+            public bool IsProfileLoaded(string userName) => (_firstCheck ??= System.Diagnostics.Stopwatch.StartNew()).ElapsedMilliseconds < 1000;
+            public string SystemVersion() => null;
+            public int SystemBuildNumber() => 0;
+        }
+
+        [Fact]
+        public void RegistryKeySetAndSaveWritesEachUsersOwnHive()
+        {
+            var key = new FakeRegistryKey();
+            var commands = new Commands();
+            var user = new LoggedOnUser();
+            var registry = new RegistryKeySetAndSave(key, new ProfileFiles(), user, commands, new Accounts(),
+                new Location { ExecutingAssemblyLocation = "service.exe" }, null, null);
+
+            // A named user's hive is loaded for each call, as each call unloads it.
+            registry.Set("Policies", "NoRun", 1, "Launcher_a");
+            registry.Unset("Policies", "NoRun", 1, 0, "Launcher_a");
+            Assert.Equal(4, commands.Lines.Count);
+            Assert.StartsWith(@"REG LOAD HKU\S-1-5-21-7 ", commands.Lines[2]);
+            Assert.Equal(@"REG UNLOAD HKU\S-1-5-21-7", commands.Lines[3]);
+
+            // An unknown user's policy is written nowhere.
+            commands.Lines.Clear();
+            key.Values.Clear();
+            registry.Set("Policies", "NoRun", 1, "nobody");
+            Assert.Empty(key.Values);
+            Assert.Empty(commands.Lines);
+
+            // The interactive user is looked up again after another one logs on.
+            registry.Set("Policies", "NoRun", 1, "");
+            user.Sid = "S-1-5-21-2";
+            registry.Set("Policies", "NoRun", 1, "");
+            Assert.Equal(@"REG UNLOAD HKU\S-1-5-21-2", commands.Lines.Last());
+        }
+
         [Fact]
         public void KeyMapperBuildsTheScancodeMap()
         {
@@ -115,13 +178,78 @@ namespace Tests.Service
 
             users.RemoveUserFromFile("Launcher_a", file);
             Assert.Equal(new[] { "Launcher_b" }, users.LoadUsersFromFile(file));
+
+            // A file that cannot be read is not rewritten with what was read.
+            users.RemoveUserFromFile("Launcher_b", file, reader: new UnreadableFile());
+            Assert.Equal(new[] { "Launcher_b" }, users.LoadUsersFromFile(file));
             File.Delete(file);
+        }
+
+        private class UnreadableFile : IStreamReader
+        {
+            public bool EndOfStream() => throw new IOException("The file is in use by another process.");
+            public string ReadLine() => null;
+            public void Dispose() { }
+        }
+
+        private class Profiles : IWinUserProfile, IAccessControl
+        {
+            public string Folder;
+            public string GetAllUsersFolder() => Folder;
+            public bool CreateUserProfile(string username) => true;
+            public bool DeleteUserProfile(string username) => true;
+            public void AllowFullControl(DirectoryInfo dir) { }
+        }
+
+        /// <summary>
+        /// Local accounts by name; removing the one in use fails.
+        /// </summary>
+        private class LocalAccounts : IDirectoryEntry, IDirectoryEntries
+        {
+            public string InUse;
+            private string _name;
+            public IDirectoryEntries GetChildren() => this;
+            public object Invoke(string methodName, params object[] args) => null;
+            public void CommitChanges() { }
+            public string GetPath() => _name;
+            public IDirectoryEntry Add(string name, string schemaClassName) => new LocalAccounts { _name = name };
+            public IDirectoryEntry Find(string name, string schemaClassName) => new LocalAccounts { _name = name };
+            public void Remove(IDirectoryEntry entry)
+            {
+                if (entry.GetPath() == InUse) throw new InvalidOperationException("The account is in use.");
+            }
+        }
+
+        [Fact]
+        public void WindowsTempUserDeletesItsUsersOneAfterAnotherAndKeepsThoseStillThere()
+        {
+            var profiles = new Profiles { Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) };
+            foreach (var name in new[] { "Launcher_a", "Launcher_b", "john" }) Directory.CreateDirectory(Path.Combine(profiles.Folder, name));
+            string data = Path.GetDirectoryName(typeof(WindowsTempUser).Assembly.Location) + "\\data";
+            File.Delete(data);
+            var registry = new RegistryKeySetAndSave(new FakeRegistryKey(), null, null, null, null, new Location { ExecutingAssemblyLocation = "service.exe" }, null, null);
+            try
+            {
+                var users = new WindowsTempUser(profiles, registry, profiles, new ActiveDirectoryUsers(new LocalAccounts { InUse = "Launcher_b" }),
+                    new DirectoryAdapter(), new IOUsersFile(), new WinUserAdapter(), new Accounts(), new Spot.Common.Utils());
+                Assert.Equal(new[] { "Launcher_a", "Launcher_b" }, users.CreatedUsers.OrderBy(name => name));
+
+                users.DeleteLastUsers();
+                Assert.Equal(new[] { "Launcher_b" }, users.CreatedUsers);
+                Assert.Equal(new[] { "Launcher_b" }, new IOUsersFile().LoadUsersFromFile(data));
+            }
+            finally
+            {
+                File.Delete(data);
+                Directory.Delete(profiles.Folder, true);
+            }
         }
 
         private class LoggedOnUser : IImpersonation
         {
             public IDisposable ImpersonateCurrentUser() => new MemoryStream();
-            public string GetCurrentSid() => "S-1-5-21-1";
+            public string Sid = "S-1-5-21-1";
+            public string GetCurrentSid() => Sid;
             public string GetCurrentName() => @"KIOSK\user";
         }
 

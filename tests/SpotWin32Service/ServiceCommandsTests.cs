@@ -168,6 +168,20 @@ namespace Tests.Service
         }
 
         [Fact]
+        public void UpdateStartsTheInstallerAndLetsItRunToTheEnd()
+        {
+            string installer = Path.Combine(_folder, "installer.sh");
+            string done = Path.Combine(_folder, "done");
+            // More output than a pipe holds, then a mark that it ran to the end.
+            File.WriteAllText(installer, "#!/bin/sh\nhead -c 100000 /dev/zero\ntouch '" + done + "'\n");
+            Process.Start("chmod", "+x " + installer).WaitForExit();
+
+            AssertAnswer("ok", LauncherServiceCmd.UPDATE_LAUNCHER_SERVICE, $"UpdateService${installer}");
+            for (int i = 0; i < 100 && !File.Exists(done); i++) System.Threading.Thread.Sleep(100);
+            Assert.True(File.Exists(done));
+        }
+
+        [Fact]
         public void BadPayloadsAnswerErrorAndTheServiceKeepsServing()
         {
             Assert.Equal("error", _service.Send(LauncherServiceCmd.COPY_FILE, new byte[] { 1, 2, 3, 4, 5 }).Status);

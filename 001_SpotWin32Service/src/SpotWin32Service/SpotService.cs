@@ -402,8 +402,8 @@ namespace SpotWin32Service
         {
             try
             {
-                RegistryKey? R1 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default);
-                RegistryKey? RWorkplace = R1.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\WorkplaceJoin", true);
+                using RegistryKey? R1 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default);
+                using RegistryKey? RWorkplace = R1.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\WorkplaceJoin", true);
 
                 if (RWorkplace == null)
                 {
@@ -649,7 +649,7 @@ namespace SpotWin32Service
 
                 long milliseconds = (long)TimeSpan.FromDays(days).TotalMilliseconds;
                 string query = $"*[System[TimeCreated[timediff(@SystemTime) <= {milliseconds}]]]";
-                EventLogSession session = new();
+                using EventLogSession session = new();
 
                 string applicationOutput = Path.Combine(folder, "Application.evtx");
                 string systemOutput = Path.Combine(folder, "System.evtx");

@@ -30,8 +30,8 @@ namespace SpotWin32Service.Registry
         private readonly string _savedRefPath;
 
         /// <summary>
-        /// Caches: _sid holds the current user's SID, and _tmpSid/_username hold the last named
-        /// user looked up.
+        /// _sid holds the interactive user's SID as last looked up, and _tmpSid/_username cache
+        /// the last named user looked up.
         /// </summary>
         private string _sid = "";
         private string _username = "";
@@ -87,21 +87,18 @@ namespace SpotWin32Service.Registry
         }
 
         /// <summary>
-        /// An empty name means the interactive user, reached by impersonation. A named user's hive
-        /// is loaded from NTUSER.DAT when the name or cached SID changes. On a lookup error it
-        /// falls back to the current user's SID.
+        /// An empty name means the interactive user, reached by impersonation on every call, since
+        /// another user may have logged on since. A named user's hive is loaded from NTUSER.DAT on
+        /// every call. A lookup or load error is logged and thrown, so the caller writes nothing.
         /// </summary>
         private string GetSid(string userName)
         {
             if (userName == "")
             {
-                if (_sid == "")
+                using (_impersonation.ImpersonateCurrentUser())
                 {
-                    using (_impersonation.ImpersonateCurrentUser())
-                    {
-                        _sid = _impersonation.GetCurrentSid();
-                        _log.Debug("Current users sid: " + _sid);
-                    }
+                    _sid = _impersonation.GetCurrentSid();
+                    _log.Debug("Current users sid: " + _sid);
                 }
 
                 return _sid;
@@ -112,22 +109,22 @@ namespace SpotWin32Service.Registry
                 {
                     _log.Debug("get sid for user " + userName);
 
-                    // Set and Unset unload the hive after each call, but the cache stays. A repeat
-                    // call for the same user therefore skips LoadRegistry and relies on the hive
-                    // already being mounted.
+                    // Set and Unset unload the hive after each call, so only the SID is cached and
+                    // the hive is loaded again for every call.
                     if (userName != _username || _tmpSid == "")
                     {
                         _tmpSid = _queryWindowsObjects.GetSidByUserName(userName);
                         _username = userName;
                         _log.Debug("Setting sid and username to " + _tmpSid + " : " + _username);
-                        LoadRegistry(_tmpSid, _username);
                     }
 
+                    LoadRegistry(_tmpSid, _username);
                     return _tmpSid;
                 }
                 catch (Exception ex)
                 {
                     _log.Error("Error running cmd to get sid " + userName + " : " + ex.Message);
+                    throw;
                 }
             }
 

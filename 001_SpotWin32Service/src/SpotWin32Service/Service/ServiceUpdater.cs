@@ -50,14 +50,14 @@ namespace SpotWin32Service.Service
 
         private void StartProcessFromWindowsService(string path)
         {
-            // Shell execute must be off for the redirects to be allowed. With output redirected
-            // and never read, a chatty installer could block on a full pipe.
+            // Shell execute is off so that no window is created. Nothing is redirected: pipes
+            // that nobody reads or closes would block the installer once full or read.
             var startInfo = new ProcessStartInfo(path)
             {
                 UseShellExecute = false,
-                RedirectStandardError = true,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
+                RedirectStandardError = false,
+                RedirectStandardInput = false,
+                RedirectStandardOutput = false,
                 CreateNoWindow = true,
                 ErrorDialog = false,
                 WindowStyle = ProcessWindowStyle.Hidden,

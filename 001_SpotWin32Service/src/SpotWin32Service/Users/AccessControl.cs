@@ -52,7 +52,7 @@ namespace SpotWin32Service.Users
 
         private void AddAccessControlAllowFullControl(DirectoryInfo dInfo)
         {
-            WindowsIdentity wInfo = WindowsIdentity.GetCurrent();
+            using WindowsIdentity wInfo = WindowsIdentity.GetCurrent();
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
             dSecurity.SetOwner(wInfo.User);
             dSecurity.AddAccessRule(new FileSystemAccessRule(wInfo.Name, FileSystemRights.FullControl, AccessControlType.Allow));

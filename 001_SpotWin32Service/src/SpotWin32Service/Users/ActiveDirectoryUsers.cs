@@ -47,6 +47,8 @@ namespace SpotWin32Service.Users
             catch (Exception ex)
             {
                 _log.Error(ex, ex.Message);
+                // Thrown on, so the caller keeps tracking an account that is still there.
+                throw;
             }
         }
 

@@ -91,7 +91,12 @@ namespace SpotWin32Service.Users
 
                 List<string> users = LoadUsersFromFile(dataFilePath, fileStream2, reader);
 
-                users.Remove(UserName);
+                // A read that failed gives a list without the user; the file is then left as it is
+                // rather than rewritten with what was read.
+                if (!users.Remove(UserName))
+                {
+                    return;
+                }
 
                 fileStream ??= new FileStreamAdapter(dataFilePath, FileMode.Create, FileAccess.Write);
 

@@ -195,17 +195,17 @@ namespace SpotWin32Service.Users
 
                 foreach(string createdUser in createdUserList)
                 {
-                    // These calls are not awaited, so deletions run concurrently with the file
-                    // pass below. A name may be attempted twice; the second attempt returns early
-                    // if the first has already removed it from the file.
-                    DeleteUser(createdUser);
+                    // Each deletion is waited for, so none runs beside another or the file pass
+                    // below. A name may be attempted twice; the second attempt returns early if
+                    // the first has already removed it from the file.
+                    DeleteUser(createdUser).Wait();
                 }
                 
                 var usersFromFile = _ioUsers.LoadUsersFromFile(dataFilePath);
 
                 foreach(var user in usersFromFile)
                 {
-                    DeleteUser(user);
+                    DeleteUser(user).Wait();
                 }
             }
             catch (Exception ex)

@@ -1,9 +1,9 @@
 namespace Spot.Common.Win32
 {
     /// <summary>
-    /// The account name of a Windows identity.
+    /// The account name of a Windows identity; disposing it releases the identity.
     /// </summary>
-    public interface IWindowsIdentityWrapper
+    public interface IWindowsIdentityWrapper : System.IDisposable
     {
         string Name { get; }
     }

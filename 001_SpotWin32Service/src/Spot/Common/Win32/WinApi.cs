@@ -303,12 +303,13 @@ namespace Spot.Common.Win32
         /// </summary>
         public void GetGroupUsersList(string groupName, List<string> users)
         {
-            GroupPrincipal allgroupsPrincipal = new GroupPrincipal(new PrincipalContext(ContextType.Machine, Environment.MachineName));
+            using PrincipalContext context = new PrincipalContext(ContextType.Machine, Environment.MachineName);
+            using GroupPrincipal allgroupsPrincipal = new GroupPrincipal(context);
             allgroupsPrincipal.Name = "*";
 
-            PrincipalSearcher pS = new PrincipalSearcher();
+            using PrincipalSearcher pS = new PrincipalSearcher();
             pS.QueryFilter = allgroupsPrincipal;
-            var allGroupsDirectoryResult = pS.FindAll();
+            using var allGroupsDirectoryResult = pS.FindAll();
             foreach (var entry in allGroupsDirectoryResult)
             {
                 using (GroupPrincipal gP = (GroupPrincipal)entry)
@@ -328,12 +329,14 @@ namespace Spot.Common.Win32
         /// </summary>
         private void GetUsersMemberOfGroup(GroupPrincipal group, List<string> users)
         {
-            UserPrincipal up = new UserPrincipal(new PrincipalContext(ContextType.Machine, Environment.MachineName));
+            using PrincipalContext context = new PrincipalContext(ContextType.Machine, Environment.MachineName);
+            using UserPrincipal up = new UserPrincipal(context);
             up.Name = "*";
 
-            PrincipalSearcher pS = new PrincipalSearcher();
+            using PrincipalSearcher pS = new PrincipalSearcher();
             pS.QueryFilter = up;
-            foreach (var entry in pS.FindAll())
+            using var allUsersResult = pS.FindAll();
+            foreach (var entry in allUsersResult)
             {
                 using (UserPrincipal usr = (UserPrincipal)entry)
                 {
@@ -390,8 +393,8 @@ namespace Spot.Common.Win32
 
         /// <summary>
         /// Collects the top-level windows owned by the process by stepping through FindWindowEx,
-        /// which returns zero after the last window. The buffer holds 256 entries, so a process
-        /// with more windows overflows the array.
+        /// which returns zero after the last window. The buffer starts at 256 entries and doubles
+        /// when full.
         /// </summary>
         public IntPtr[] GetProcessWindows(int process)
         {
@@ -404,6 +407,8 @@ namespace Spot.Common.Win32
 
                 WindowsApiWrapper.GetWindowThreadProcessId(iptrWnd, out uint iProcess);
 
+                if (iCount == apRet.Length)
+                    Array.Resize(ref apRet, apRet.Length * 2);
                 if (iProcess == process)
                     apRet[iCount++] = iptrWnd;
 
@@ -521,7 +526,12 @@ namespace Spot.Common.Win32
             WindowsApiWrapper.DEVMODE displayDevMode = new WindowsApiWrapper.DEVMODE();
 
             displayDevice.cb = Marshal.SizeOf(displayDevice);
-            WindowsApiWrapper.EnumDisplayDevices(null, primaryMonitorIndex, ref displayDevice, 0);
+            // A position that matches no monitor gives an index past the last device, which is
+            // refused rather than applied to the default display.
+            if (!WindowsApiWrapper.EnumDisplayDevices(null, primaryMonitorIndex, ref displayDevice, 0))
+                return WindowsApiWrapper.DISP_CHANGE.BADPARAM;
+            // dmSize must be set, or EnumDisplaySettings rejects the structure.
+            displayDevMode.dmSize = (short)Marshal.SizeOf(displayDevMode);
             WindowsApiWrapper.EnumDisplaySettings(displayDevice.DeviceName, WindowsApiWrapper.ENUM_CURRENT_SETTINGS, ref displayDevMode);
             // The old origin of the new primary becomes the offset for the other monitors. For
             // example, with a primary at (1920,0), a monitor at (0,0) moves to (-1920,0).
@@ -547,8 +557,9 @@ namespace Spot.Common.Win32
                 {
                     displayDevice.cb = Marshal.SizeOf(displayDevice);
                     WindowsApiWrapper.DEVMODE monitorDevMode = new WindowsApiWrapper.DEVMODE();
+                    monitorDevMode.dmSize = (short)Marshal.SizeOf(monitorDevMode);
                     WindowsApiWrapper.EnumDisplaySettings(displayDevice.DeviceName, WindowsApiWrapper.ENUM_CURRENT_SETTINGS, ref monitorDevMode);
-                    displayDevMode.dmFields |= WindowsApiWrapper.DM_POSITION;
+                    monitorDevMode.dmFields |= WindowsApiWrapper.DM_POSITION;
                     monitorDevMode.dmPosition.x -= xOffset;
                     monitorDevMode.dmPosition.y -= yOffset;
                     dispChange = WindowsApiWrapper.ChangeDisplaySettingsEx(displayDevice.DeviceName, ref monitorDevMode, IntPtr.Zero, WindowsApiWrapper.ChangeDisplaySettingsFlags.CDS_UPDATEREGISTRY | WindowsApiWrapper.ChangeDisplaySettingsFlags.CDS_NORESET, IntPtr.Zero);

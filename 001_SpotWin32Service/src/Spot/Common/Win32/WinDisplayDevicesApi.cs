@@ -33,10 +33,9 @@ namespace Spot.Common.Win32
         }
 
         /// <summary>
-        /// Chain: source mode at exactly (x, y), then the path with that source id, then that
-        /// path's target id, then the target mode, then its name. If no source matches,
-        /// FirstOrDefault yields a zeroed struct and the lookup goes on with id 0 rather than
-        /// stopping.
+        /// Chain: source mode at exactly (x, y), then the path with that source's adapter and id,
+        /// then that path's target, then the target mode on the same adapter, then its name. If no
+        /// source matches, First throws and the generic name is returned.
         /// </summary>
         static private string GetDisplayNameFromDisplayModes(int x, int y, WinDisplayDevicesWrapper.DISPLAYCONFIG_PATH_INFO[] DisplayPaths, WinDisplayDevicesWrapper.DISPLAYCONFIG_MODE_INFO[] DisplayModes)
         {
@@ -45,9 +44,10 @@ namespace Spot.Common.Win32
                 // Position must match exactly; a point inside a monitor but away from its top-left
                 // corner does not match.
                 var source = DisplayModes.Where(e => e.infoType == WinDisplayDevicesWrapper.DISPLAYCONFIG_MODE_INFO_TYPE.DISPLAYCONFIG_MODE_INFO_TYPE_SOURCE)
-                                  .Where(e => e.modeInfo.sourceMode.position.x == x && e.modeInfo.sourceMode.position.y == y).FirstOrDefault();
-                var targetId = DisplayPaths.Where(e => e.sourceInfo.id == source.id).FirstOrDefault().targetInfo.id;
-                var target = DisplayModes.Where(e => e.id == targetId).FirstOrDefault();
+                                  .Where(e => e.modeInfo.sourceMode.position.x == x && e.modeInfo.sourceMode.position.y == y).First();
+                // Ids are unique per adapter only, so each step matches the adapter as well.
+                var targetInfo = DisplayPaths.Where(e => e.sourceInfo.id == source.id && e.sourceInfo.adapterId.Equals(source.adapterId)).FirstOrDefault().targetInfo;
+                var target = DisplayModes.Where(e => e.id == targetInfo.id && e.adapterId.Equals(targetInfo.adapterId)).FirstOrDefault();
                 var displayName = GetDisplayName(target.adapterId, target.id);
                 // An empty friendly name, as an unnamed or built-in panel can report, is replaced
                 // by the generic name.

@@ -4,7 +4,8 @@ namespace Spot.Common.Win32
 {
     /// <summary>
     /// Exposes only the account name of a Windows identity built from a token, so callers can
-    /// depend on the interface instead of WindowsIdentity.
+    /// depend on the interface instead of WindowsIdentity. Disposing it releases the identity's
+    /// copy of the token.
     /// </summary>
     public class WindowsIdentityWrapper : IWindowsIdentityWrapper
     {
@@ -15,6 +16,8 @@ namespace Spot.Common.Win32
         {
             windowsIdentity = new WindowsIdentity(token);
         }
+
+        public void Dispose() => windowsIdentity.Dispose();
     }
     /// <summary>
     /// Factory so code that turns tokens into identities can be given a substitute implementation.
