@@ -161,7 +161,7 @@ namespace LauncherInstaller
 					return (int)exit;
 				}
 
-				var process = Process.Start(new ProcessStartInfo
+				using var process = Process.Start(new ProcessStartInfo
 				{
 					FileName = subprocess,
 					Arguments = parameters,

@@ -88,10 +88,11 @@ namespace LauncherInstaller
 				return false;
 			}
 
-			// Only an exact match counts; an older installed service is reported as not installed.
-			// A ProductVersion that Version cannot parse throws and falls to the catch above.
+			// An installed service of the same or a newer version counts; an older one is reported
+			// as not installed. A ProductVersion that Version cannot parse throws and falls to the
+			// catch above.
 			var fileVersion = new Version(FileVersionInfo.GetVersionInfo(BaseProcess.SERVICE_FULL_PATH).ProductVersion);
-			return fileVersion.Equals(new Version(App.PackageVersion));
+			return fileVersion >= new Version(App.PackageVersion);
 		}
 	}
 }

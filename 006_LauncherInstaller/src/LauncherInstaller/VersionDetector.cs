@@ -94,9 +94,9 @@ namespace LauncherInstaller
             var actualServiceVersion = new Version(FileVersionInfo.GetVersionInfo(BaseProcess.SERVICE_FULL_PATH).ProductVersion);
             Version installerPackageVersion = new Version(App.PackageVersion);
 
-            // Only an exact match counts: an older installed service reports false just as a newer
-            // one does.
-            return actualServiceVersion.Equals(installerPackageVersion);
+            // The same or a newer installed service counts as installed; an older one reports
+            // false.
+            return actualServiceVersion >= installerPackageVersion;
         }
     }
 }
