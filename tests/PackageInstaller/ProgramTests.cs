@@ -3,6 +3,7 @@ extern alias PackageInstallerExe;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 using Program = PackageInstallerExe::PackageInstaller.Program;
@@ -143,7 +144,14 @@ namespace Tests.Installers
         public void UnknownOrMissingVerbFails()
         {
             Assert.Equal(1, Program.Main(new string[0]));
+            FileInfo log = new DirectoryInfo(ProgramData).GetFiles("*GartanexLauncherInstaller_PackageInstaller_*", SearchOption.AllDirectories)
+                .OrderBy(file => file.CreationTimeUtc).Last();
+            long logged = log.Length;
+
+            // The error is on disk while the program still runs.
             Assert.Equal(1, Program.Main(new[] { "reinstall" }));
+            log.Refresh();
+            Assert.True(log.Length > logged);
         }
     }
 }

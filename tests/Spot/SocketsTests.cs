@@ -17,6 +17,7 @@ namespace Tests.SpotLibrary
         private class Listener : ISocketServerListener
         {
             public readonly ManualResetEventSlim Ready = new ManualResetEventSlim();
+            public int Connects;
             public readonly BlockingCollection<Tuple<string, LauncherPacket>> Received = new BlockingCollection<Tuple<string, LauncherPacket>>();
 
             public void ServerStatus(bool ready)
@@ -26,6 +27,7 @@ namespace Tests.SpotLibrary
 
             public void SocketStatus(string peerId, bool connected)
             {
+                if (connected) Interlocked.Increment(ref Connects);
             }
 
             public void SocketReceive(string peerId, LauncherPacket packet)
@@ -40,7 +42,8 @@ namespace Tests.SpotLibrary
             var logger = new SpotSocketsLoggerWrapper();
             var serverListener = new Listener();
             var server = new SocketServer(logger, serverListener);
-            var client = new SocketServer(logger, new Listener(), "client-peer", new SocketFactory(), new PeerThreadFactory(), new ConcurrentDictionary<string, PeerThread>());
+            var clientListener = new Listener();
+            var client = new SocketServer(logger, clientListener, "client-peer", new SocketFactory(), new PeerThreadFactory(), new ConcurrentDictionary<string, PeerThread>());
             try
             {
                 server.StartServer();
@@ -53,6 +56,29 @@ namespace Tests.SpotLibrary
                 Assert.Equal("client-peer", received.Item1);
                 Assert.Equal((byte)LauncherServiceCmd.COPY_FILE, received.Item2.Cmd);
                 Assert.Equal("CopyFile$a$b", Encoding.UTF8.GetString(new TEA(Key).Decrypt(received.Item2.Data)));
+
+                // A large packet that arrives in two segments is read whole.
+                using (var raw = new System.Net.Sockets.TcpClient("127.0.0.1", server.Port))
+                {
+                    byte[] bytes = new LauncherPacket(logger, (byte)LauncherServiceCmd.COPY_FILE, "raw-peer", new byte[100000]).GetBytes();
+                    raw.GetStream().Write(bytes, 0, 50000);
+                    Thread.Sleep(200);
+                    raw.GetStream().Write(bytes, 50000, bytes.Length - 50000);
+                    Assert.True(serverListener.Received.TryTake(out var large, 5000));
+                    Assert.Equal(100000, large.Item2.Data.Length);
+                }
+
+                // A second connection under the same peer id ends and leaves the first one served.
+                int connects = serverListener.Connects;
+                using (var duplicate = new System.Net.Sockets.TcpClient("127.0.0.1", server.Port))
+                {
+                    byte[] hello = new LauncherPacket(logger, LauncherPacket.HELLO, "client-peer", new byte[0]).GetBytes();
+                    duplicate.GetStream().Write(hello, 0, hello.Length);
+                    Assert.True(SpinWait.SpinUntil(() => serverListener.Connects > connects, 5000));
+                }
+                Thread.Sleep(1000);
+                Assert.True(server.Send("client-peer", LauncherServiceCmd.COPY_FILE, new byte[] { 1 }));
+                Assert.True(clientListener.Received.TryTake(out var answer, 5000));
             }
             finally
             {
@@ -66,7 +92,7 @@ namespace Tests.SpotLibrary
         {
             var packet = new LauncherPacket(new SpotSocketsLoggerWrapper(), LauncherPacket.PING, "peer-1", new byte[] { 1, 2, 3 });
 
-            var read = LauncherPacket.CreateFrom(new InterfaceSocket(packet.GetBytes()));
+            var read = LauncherPacket.CreateFrom(new InterfaceSocket(packet.GetBytes()), new SpotSocketsLoggerWrapper());
 
             Assert.Equal(LauncherPacket.PING, read.Cmd);
             Assert.Equal("peer-1", read.FromPeerId);

@@ -43,6 +43,9 @@ namespace InstallersCommonClasses
                 var encoding = new UTF8Encoding(true);
                 byte[] bytes = encoding.GetBytes(message);
                 LogFile.Write(bytes, 0, bytes.Length);
+                // Nothing disposes the shared logger before the process exits, so each error goes
+                // to disk at once.
+                LogFile.Flush();
             }
             catch (System.Exception)
             {

@@ -3,6 +3,7 @@ using LauncherInstaller.Resources;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
@@ -73,7 +74,7 @@ namespace LauncherInstaller
             if (IsRunningFromProgramFiles())
             {
                 CopyInstallerToTemp();
-                ExecuteInstallerFileInTempFolder();
+                ExecuteInstallerFileInTempFolder(e.Args);
                 // Shuts down even if the copy or launch failed; those errors are only logged.
                 App.Current.Shutdown();
                 return;
@@ -235,7 +236,7 @@ namespace LauncherInstaller
             }
         }
 
-        private void ExecuteInstallerFileInTempFolder()
+        private void ExecuteInstallerFileInTempFolder(string[] args)
         {
             try
             {
@@ -248,9 +249,10 @@ namespace LauncherInstaller
 
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     startInfo.FileName = "cmd.exe";
-                    // The quotes keep paths containing spaces together; cmd /C exits once the
-                    // child starts.
-                    startInfo.Arguments = $@"/C ""{uninstallerPath}""";
+                    // The quotes keep paths containing spaces together, and the original switches
+                    // go along so a quiet or uninstall run stays one; cmd /C drops the outer pair
+                    // of quotes and exits once the child starts.
+                    startInfo.Arguments = $@"/C """"{uninstallerPath}"" {string.Join(" ", args.Select(arg => """ + arg + """))}""";
 
                     cmd.StartInfo = startInfo;
 

@@ -143,7 +143,7 @@ namespace LauncherInstaller
                     return (int) StartUnelevatedProcess(subprocessExecutable, parameters);
                 }
 
-                Process process = Process.Start(new ProcessStartInfo
+                using Process process = Process.Start(new ProcessStartInfo
                 {
                     FileName = subprocessExecutable,
                     Arguments = parameters,

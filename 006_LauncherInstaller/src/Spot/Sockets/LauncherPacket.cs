@@ -18,8 +18,9 @@ namespace Spot.Sockets
         public string FromPeerId { get; private set; } // 4 size bytes + size string bytes
         public byte[] Data { get; private set; } // 4 size bytes + size data bytes
 
-        private LauncherPacket()
+        private LauncherPacket(ISpotSocketsLogger logger)
         {
+            log = logger.ForContext<LauncherPacket>();
         }
 
         public LauncherPacket(ISpotSocketsLogger logger, byte cmd, string fromPeerId, byte[] data)
@@ -30,10 +31,14 @@ namespace Spot.Sockets
             this.Data = data;
         }
 
-        public static LauncherPacket CreateFrom(ISocket socket)
+        public static LauncherPacket CreateFrom(ISocket socket, ISpotSocketsLogger logger)
         {
-            LauncherPacket packet = new LauncherPacket();
-            packet.Parse(socket);
+            LauncherPacket packet = new LauncherPacket(logger);
+            // A packet cut short is never handed on.
+            if (!packet.Parse(socket))
+            {
+                throw new Exception("Disconnected");
+            }
             return packet;
         }
 

@@ -61,6 +61,8 @@ namespace Spot.Sockets
         }
 
         private readonly object _stopLock = new object();
+        // Sends come from callers and from the pinger; one at a time keeps their frames whole.
+        private readonly object _sendLock = new object();
         private CancellationTokenSource PingerCancellationTokenSource;
 
         // Creating a socket and receive packages and dispatching a disconnect when this is closed.
@@ -102,7 +104,7 @@ namespace Spot.Sockets
                     return false;
                 }
 
-                ClientSocket.Send(buffer);
+                lock (_sendLock) ClientSocket.Send(buffer);
                 return true;
             }
             catch (Exception e)
@@ -203,7 +205,7 @@ namespace Spot.Sockets
                 log.Warning($"Going to read the stuff!!");
                 while (!token.IsCancellationRequested)
                 {
-                    LauncherPacket packet = LauncherPacket.CreateFrom(ClientSocket);
+                    LauncherPacket packet = LauncherPacket.CreateFrom(ClientSocket, log);
 
                     // Mark the first packet..
                     if (PeerId == null)
@@ -358,7 +360,7 @@ namespace Spot.Sockets
                 LauncherPacket packet = new LauncherPacket(log, LauncherPacket.PONG, LocalPeerId, mark);
                 byte[] buffer = packet.GetBytes();
 
-                ClientSocket.Send(buffer);
+                lock (_sendLock) ClientSocket.Send(buffer);
                 return true;
             }
             catch (Exception e)
@@ -374,7 +376,7 @@ namespace Spot.Sockets
                 LauncherPacket packet = new LauncherPacket(log, LauncherPacket.PING, LocalPeerId, mark);
                 byte[] buffer = packet.GetBytes();
 
-                ClientSocket.Send(buffer);
+                lock (_sendLock) ClientSocket.Send(buffer);
                 return true;
             }
             catch (Exception e)

@@ -47,12 +47,19 @@ namespace Spot.Sockets
         }
       
         /// <summary>
-        /// Reads data into the buffer passed and returns the number of bytes read.
-        /// Returns 0 when the connection has been closed.
+        /// Reads data into the buffer passed until it is full, as it may arrive in several
+        /// segments, and returns the number of bytes read. Returns fewer only when the connection
+        /// has been closed.
         /// </summary>
         public int Receive(byte[] buffer)
         {
-            return _socket.Receive(buffer);
+            int read = 0;
+            int received;
+            while (read < buffer.Length && (received = _socket.Receive(buffer, read, buffer.Length - read, SocketFlags.None)) > 0)
+            {
+                read += received;
+            }
+            return read;
         }
 
         public int Send(byte[] buffer)

@@ -22,7 +22,15 @@ namespace Spot.Sockets
         {
             var remoteEP = new IPEndPoint(IPAddress.Parse(ipText), port);
             ISocket socket = new SocketAdapter(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(remoteEP);
+            try
+            {
+                socket.Connect(remoteEP);
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
             return socket;
         }
     }

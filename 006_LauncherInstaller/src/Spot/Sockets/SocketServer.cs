@@ -52,7 +52,7 @@ namespace Spot.Sockets
 
             ListenersList = new List<ISocketServerListener>();
             ListenersList.Add(listener);
-            ConnectedPeersDict = new ConcurrentDictionary<string, PeerThread>();
+            ConnectedPeersDict = connectedPeersDict ?? new ConcurrentDictionary<string, PeerThread>();
         }
 
         public void AddListener(ISocketServerListener listener)
@@ -291,6 +291,13 @@ namespace Spot.Sockets
             else if (peerThread == null)
             {
                 log.Warning("We haven't a PeerThread but receiving a disconnect :O");
+            }
+            else if (peerThread != peer)
+            {
+                // A second connection under a registered peerId was never added, so its end
+                // leaves the registered peer and its listeners alone.
+                log.Warning("Ignoring the disconnect of a duplicate connection for peerId:{PeerId}", peer.PeerId);
+                return;
             }
             else
             {
