@@ -144,14 +144,16 @@ namespace Tests.Installers
         public void UnknownOrMissingVerbFails()
         {
             Assert.Equal(1, Program.Main(new string[0]));
-            FileInfo log = new DirectoryInfo(ProgramData).GetFiles("*GartanexLauncherInstaller_PackageInstaller_*", SearchOption.AllDirectories)
-                .OrderBy(file => file.CreationTimeUtc).Last();
-            long logged = log.Length;
 
-            // The error is on disk while the program still runs.
+            // The error is on disk while the program still runs: a new log file, as at the
+            // program's start, gets it at once.
+            Func<string[]> logFiles = () => Directory.GetFiles(ProgramData, "*GartanexLauncherInstaller_PackageInstaller_*", SearchOption.AllDirectories);
+            string[] earlier = logFiles();
+            new PackageInstallerExe::InstallersCommonClasses.Logs(new PackageInstallerExe::InstallersCommonClasses.FileLogger("GartanexLauncherInstaller_PackageInstaller"));
+            var log = new FileInfo(logFiles().Except(earlier).Single());
             Assert.Equal(1, Program.Main(new[] { "reinstall" }));
             log.Refresh();
-            Assert.True(log.Length > logged);
+            Assert.True(log.Length > 0);
         }
     }
 }
