@@ -169,9 +169,8 @@ namespace KioskStarter
                 count++;
             } while (count < MaxAttempts & launcherRunning);
 
-            // Returns false only when all 10 attempts ran, even if the last check found the
-            // launcher gone.
-            return count < MaxAttempts;
+            // False only when the last of the attempts still found the launcher running.
+            return !launcherRunning;
         }
 
         private void StartLauncher(string launchProtocol)

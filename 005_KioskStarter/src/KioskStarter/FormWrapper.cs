@@ -77,6 +77,8 @@ namespace KioskStarter
                 var image = File.Exists(path) ? (Bitmap)Image.FromFile(path) : null;
                 if (image != null)
                 {
+                    // The replaced image is released, so its file is unlocked.
+                    _form.BackgroundImage?.Dispose();
                     _form.BackgroundImage = image;
                 }
             }
@@ -94,6 +96,8 @@ namespace KioskStarter
 
         public void Dispose()
         {
+            // The form does not dispose its background image itself.
+            _form?.BackgroundImage?.Dispose();
             _form?.Dispose();
         }
 

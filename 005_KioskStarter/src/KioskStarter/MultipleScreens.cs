@@ -70,8 +70,9 @@ namespace KioskStarter
                 var windows = new IMainWindow[_windows.Count];
                 _windows.CopyTo(windows, 0);
                 _windows.Clear();
-                // false keeps the rebuilt windows from creating a starter.
-                CreateAndShowWindows(false);
+                // The primary screen's rebuilt window gets a starter, which with _justRunLauncher
+                // set only reopens the launcher.
+                CreateAndShowWindows();
                 foreach (var oldWindow in windows)
                 {
                     CloseWindow(oldWindow);

@@ -110,8 +110,7 @@ public class SplashScreen(IProcesses processes, IFormWrapperFactory splashFormFa
         splash.FormBorderStyle(System.Windows.Forms.FormBorderStyle.None);
         splash.TopMost(true);
         splash.WindowState(System.Windows.Forms.FormWindowState.Maximized);
-        // FromHtml throws on a malformed color string from colors.json, and nothing in this method
-        // catches it.
+        // LoadSplashColor has already checked that FromHtml reads the color.
         splash.BackColor(System.Drawing.ColorTranslator.FromHtml(_color));
         splash.BackgroundImageLayout(System.Windows.Forms.ImageLayout.Center);
         splash.BackgroundImage(_logoPath);
@@ -130,9 +129,13 @@ public class SplashScreen(IProcesses processes, IFormWrapperFactory splashFormFa
         try
         {
             // Because the list is cleared and the event raised under the lock, a second close
-            // finds an empty list but still raises OnSplashScreenClosed again.
+            // finds an empty list but still raises OnSplashScreenClosed again. Both timers stop
+            // here, so neither closes the splash again later.
             lock (_closeSplashScreensLock)
             {
+                DestroyTimer(_splashTimer);
+                DestroyTimer(_checkerTimer);
+
                 foreach (IFormWrapper s in _splashForms)
                 {
                     InvokeCloseForm(s);
@@ -204,8 +207,8 @@ public class SplashScreen(IProcesses processes, IFormWrapperFactory splashFormFa
     }
 
     /// <summary>
-    /// Falls back to the default color when the file is missing, cannot be parsed, or has an empty
-    /// or missing entry.
+    /// Falls back to the default color when the file is missing, cannot be parsed, or has an empty,
+    /// missing or unreadable color entry.
     /// </summary>
     private string LoadSplashColor()
     {
@@ -225,6 +228,8 @@ public class SplashScreen(IProcesses processes, IFormWrapperFactory splashFormFa
                 var color = colorElement.GetString();
                 if (!string.IsNullOrWhiteSpace(color))
                 {
+                    // Throws on a color that is not valid, which falls to the default below.
+                    System.Drawing.ColorTranslator.FromHtml(color);
                     return color;
                 }
             }

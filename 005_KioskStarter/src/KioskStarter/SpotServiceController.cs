@@ -13,7 +13,7 @@ internal class SpotServiceController : ISpotServiceController
     {
         // If the service is not installed, ServiceController.Status throws, and the caller has to
         // catch that.
-        var spotService = new ServiceController(LauncherServiceName);
+        using var spotService = new ServiceController(LauncherServiceName);
         return spotService.Status == ServiceControllerStatus.Running;
     }
 }

@@ -32,27 +32,26 @@ namespace Spot.Common.Win32
 
         /// <summary>
         /// Follows the chain: source mode at (x, y), then the active path using that source, then
-        /// the target mode for that path's target. For example, with a 1920-wide primary screen at
-        /// (0,0), a second screen to its right is matched with (1920,0).
+        /// the target mode for that path's target, each on the same adapter. For example, with a
+        /// 1920-wide primary screen at (0,0), a second screen to its right is matched with (1920,0).
         /// </summary>
         private static string GetDisplayNameFromDisplayModes(int x, int y, DISPLAYCONFIG_PATH_INFO[] DisplayPaths, DISPLAYCONFIG_MODE_INFO[] DisplayModes)
         {
             try
             {
                 // The position must equal the source's top-left corner exactly. A point inside a
-                // screen that is not its origin finds nothing.
+                // screen that is not its origin finds nothing, and First throws.
                 var displaySource = DisplayModes
                     .Where(e => e.infoType == DISPLAYCONFIG_MODE_INFO_TYPE.DISPLAYCONFIG_MODE_INFO_TYPE_SOURCE && e.modeInfo.sourceMode.position.x == x && e.modeInfo.sourceMode.position.y == y)
-                    .FirstOrDefault();
+                    .First();
 
-                // These are structs, so FirstOrDefault returns a zeroed value rather than null
-                // when nothing matches. The lookups then continue with id 0 instead of throwing.
-                var targetId = DisplayPaths
-                    .Where(e => e.sourceInfo.id == displaySource.id)
-                    .FirstOrDefault().targetInfo.id;
+                // Ids are unique per adapter only, so each step matches the adapter as well.
+                var targetInfo = DisplayPaths
+                    .Where(e => e.sourceInfo.id == displaySource.id && e.sourceInfo.adapterId.Equals(displaySource.adapterId))
+                    .FirstOrDefault().targetInfo;
 
                 var displayMode = DisplayModes
-                    .Where(e => e.id == targetId)
+                    .Where(e => e.id == targetInfo.id && e.adapterId.Equals(targetInfo.adapterId))
                     .FirstOrDefault();
 
                 var name = GetDisplayName(displayMode.adapterId, displayMode.id);

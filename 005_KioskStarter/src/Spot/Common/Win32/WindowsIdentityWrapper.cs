@@ -4,7 +4,7 @@ using System.Security.Principal;
 namespace Spot.Common.Win32;
 /// <summary>
 /// Holds a WindowsIdentity built from a raw token so callers can read the account name through an
-/// interface.
+/// interface. Disposing it releases the identity's copy of the token.
 /// </summary>
 public class WindowsIdentityWrapper(nint token) : IWindowsIdentityWrapper
 {
@@ -13,4 +13,6 @@ public class WindowsIdentityWrapper(nint token) : IWindowsIdentityWrapper
     /// </summary>
     private WindowsIdentity _windowsIdentity = new(token);
     public string Name => _windowsIdentity.Name;
+
+    public void Dispose() => _windowsIdentity.Dispose();
 }
