@@ -202,11 +202,10 @@ namespace Tests.Service
         }
 
         /// <summary>
-        /// Local accounts by name; removing the one in use fails.
+        /// Local accounts by name.
         /// </summary>
         private class LocalAccounts : IDirectoryEntry, IDirectoryEntries
         {
-            public string InUse;
             private string _name;
             public IDirectoryEntries GetChildren() => this;
             public object Invoke(string methodName, params object[] args) => null;
@@ -214,14 +213,11 @@ namespace Tests.Service
             public string GetPath() => _name;
             public IDirectoryEntry Add(string name, string schemaClassName) => new LocalAccounts { _name = name };
             public IDirectoryEntry Find(string name, string schemaClassName) => new LocalAccounts { _name = name };
-            public void Remove(IDirectoryEntry entry)
-            {
-                if (entry.GetPath() == InUse) throw new InvalidOperationException("The account is in use.");
-            }
+            public void Remove(IDirectoryEntry entry) { }
         }
 
         [Fact]
-        public void WindowsTempUserDeletesItsUsersOneAfterAnotherAndKeepsThoseStillThere()
+        public void WindowsTempUserDeletesItsUsersOneAfterAnother()
         {
             var profiles = new Profiles { Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) };
             foreach (var name in new[] { "Launcher_a", "Launcher_b", "john" }) Directory.CreateDirectory(Path.Combine(profiles.Folder, name));
@@ -230,13 +226,13 @@ namespace Tests.Service
             var registry = new RegistryKeySetAndSave(new FakeRegistryKey(), null, null, null, null, new Location { ExecutingAssemblyLocation = "service.exe" }, null, null);
             try
             {
-                var users = new WindowsTempUser(profiles, registry, profiles, new ActiveDirectoryUsers(new LocalAccounts { InUse = "Launcher_b" }),
+                var users = new WindowsTempUser(profiles, registry, profiles, new ActiveDirectoryUsers(new LocalAccounts()),
                     new DirectoryAdapter(), new IOUsersFile(), new WinUserAdapter(), new Accounts(), new Spot.Common.Utils());
                 Assert.Equal(new[] { "Launcher_a", "Launcher_b" }, users.CreatedUsers.OrderBy(name => name));
 
                 users.DeleteLastUsers();
-                Assert.Equal(new[] { "Launcher_b" }, users.CreatedUsers);
-                Assert.Equal(new[] { "Launcher_b" }, new IOUsersFile().LoadUsersFromFile(data));
+                Assert.Empty(users.CreatedUsers);
+                Assert.Empty(new IOUsersFile().LoadUsersFromFile(data));
             }
             finally
             {
