@@ -52,7 +52,6 @@ namespace Spot.Sockets
 
             ListenersList = new List<ISocketServerListener>();
             ListenersList.Add(listener);
-            ConnectedPeersDict = connectedPeersDict ?? new ConcurrentDictionary<string, PeerThread>();
         }
 
         public void AddListener(ISocketServerListener listener)
