@@ -252,7 +252,7 @@ namespace LauncherInstaller
                     // The quotes keep paths containing spaces together, and the original switches
                     // go along so a quiet or uninstall run stays one; cmd /C drops the outer pair
                     // of quotes and exits once the child starts.
-                    startInfo.Arguments = $@"/C """"{uninstallerPath}"" {string.Join(" ", args.Select(arg => """ + arg + """))}""";
+                    startInfo.Arguments = $@"/C """"{uninstallerPath}"" {string.Join(" ", args.Select(arg => "\"" + arg + "\""))}""";
 
                     cmd.StartInfo = startInfo;
 
