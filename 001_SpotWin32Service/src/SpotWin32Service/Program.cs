@@ -18,8 +18,8 @@ namespace SpotWin32Service
 
         static private string GetFilePath()
         {
-            // Logs go under ProgramData. The trailing dash in the file name suggests the logger
-            // adds a rolling date suffix.
+            // Logs go under ProgramData. The logger adds the date after the trailing dash and starts
+            // a new file each day.
             return Path.Combine(
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "GartaNexTechnologies",

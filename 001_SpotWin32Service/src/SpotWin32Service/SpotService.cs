@@ -357,39 +357,39 @@ namespace SpotWin32Service
         {
             try
             {
-                RegistryKey? R1 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default);
-                if (R1 == null)
+                RegistryKey? localMachine = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default);
+                if (localMachine == null)
                 {
                     return;
                 }
 
-                RegistryKey? R2 = R1.OpenSubKey(@"SOFTWARE", true);
-                if (R2 == null)
+                RegistryKey? softwareKey = localMachine.OpenSubKey(@"SOFTWARE", true);
+                if (softwareKey == null)
                 {
                     throw new Exception("Cannot open registry");
                 }
 
-                RegistryKey? R3 = R2.OpenSubKey(@"GartaNexTechnologies", true);
-                if (R3 == null)
+                RegistryKey? companyKey = softwareKey.OpenSubKey(@"GartaNexTechnologies", true);
+                if (companyKey == null)
                 {
-                    R3 = R2.CreateSubKey(@"GartaNexTechnologies", true);
-                    if (R3 == null)
+                    companyKey = softwareKey.CreateSubKey(@"GartaNexTechnologies", true);
+                    if (companyKey == null)
                     {
                         throw new Exception("Cannot create registry key");
                     }
                 }
 
-                RegistryKey? R4 = R3.OpenSubKey(@"Launcher", true);
-                if (R4 == null)
+                RegistryKey? launcherKey = companyKey.OpenSubKey(@"Launcher", true);
+                if (launcherKey == null)
                 {
-                    R4 = R3.CreateSubKey(@"Launcher", true);
-                    if (R4 == null)
+                    launcherKey = companyKey.CreateSubKey(@"Launcher", true);
+                    if (launcherKey == null)
                     {
                         throw new Exception("Cannot create registry key");
                     }
                 }
 
-                R4.SetValue("ListenPort", _sockets.Port.ToString(), Microsoft.Win32.RegistryValueKind.String);
+                launcherKey.SetValue("ListenPort", _sockets.Port.ToString(), Microsoft.Win32.RegistryValueKind.String);
                 _log.Debug("Listening at port {port}", _sockets.Port);
             }
             catch (Exception e)
@@ -402,17 +402,17 @@ namespace SpotWin32Service
         {
             try
             {
-                using RegistryKey? R1 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default);
-                using RegistryKey? RWorkplace = R1.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\WorkplaceJoin", true);
+                using RegistryKey? localMachine = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default);
+                using RegistryKey? workplaceJoinKey = localMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\WorkplaceJoin", true);
 
-                if (RWorkplace == null)
+                if (workplaceJoinKey == null)
                 {
                     _log.Error("Cannot open registry WorkplaceJoin");
                     return;
                 }
 
                 // Disable *dsreg.exe /AzureADJoin* app
-                RWorkplace.SetValue("BlockAADWorkplaceJoin", 1);
+                workplaceJoinKey.SetValue("BlockAADWorkplaceJoin", 1);
             }
             catch (Exception ex)
             {

@@ -26,7 +26,7 @@ public class KioskHelper : IKiosk
     {
     }
 
-    public KioskHelper(IWinReboot winlogoff,
+    public KioskHelper(IWinReboot winReboot,
                         IWinSpecialKeys specialKeys,
                         IWinSwipeGestures swipeGestures,
                         ILauncherShortcut launcherShortcut,
@@ -34,7 +34,7 @@ public class KioskHelper : IKiosk
                         IWinAdminAccess winAdminAccess,
                         IWinOskIssue winOskIssue)
     {
-        _winReboot = winlogoff;
+        _winReboot = winReboot;
         _specialKeys = specialKeys;
         _swipeGestures = swipeGestures;
         _launcherShortcut = launcherShortcut;

@@ -33,9 +33,9 @@ public class KioskStarterChecker : IKioskStarterChecker
     const string KioskStarter = "KioskStarter";
     const string PackageInstaller = "PackageInstaller";
     const string ServiceInstaller = "ServiceInstaller";
-    const string LauncherInstallerPreffix = "LauncherInstaller_";
-	const string LauncherDecoupledInstallerAppPreffix = "02_LauncherInstaller_app_";
-	const string LauncherDecoupledInstallerServicePreffix = "01_LauncherInstaller_service_";
+    const string LauncherInstallerPrefix = "LauncherInstaller_";
+	const string LauncherDecoupledInstallerAppPrefix = "02_LauncherInstaller_app_";
+	const string LauncherDecoupledInstallerServicePrefix = "01_LauncherInstaller_service_";
 	const string LauncherAppName = "Launcher";
 	const string LocalState = "LocalState";
 	const string AppValuesFile = "appValues";
@@ -243,7 +243,7 @@ public class KioskStarterChecker : IKioskStarterChecker
     private bool IsLauncherInstallerRunning()
     {
 		
-		return IsProcessRunning(PackageInstaller) || IsProcessRunning(ServiceInstaller) || IsAnyProcessWithPreffixRunning(LauncherInstallerPreffix, LauncherDecoupledInstallerAppPreffix, LauncherDecoupledInstallerServicePreffix);
+		return IsProcessRunning(PackageInstaller) || IsProcessRunning(ServiceInstaller) || IsAnyProcessWithPrefixRunning(LauncherInstallerPrefix, LauncherDecoupledInstallerAppPrefix, LauncherDecoupledInstallerServicePrefix);
     }
 
     private bool IsProcessRunning(string processName)
@@ -251,10 +251,10 @@ public class KioskStarterChecker : IKioskStarterChecker
 		return _systemProcesses.GetProcessesByName(processName).FirstOrDefault() != null;
 	}
 
-	private bool IsAnyProcessWithPreffixRunning(params string[] preffixes)
+	private bool IsAnyProcessWithPrefixRunning(params string[] prefixes)
 	{
 		// StartsWith here is culture-sensitive and case-sensitive.
-		return _systemProcesses.GetProcesses().Any(process => preffixes.Any(preffix => process.ProcessName.StartsWith(preffix)));
+		return _systemProcesses.GetProcesses().Any(process => prefixes.Any(prefix => process.ProcessName.StartsWith(prefix)));
 	}
 
     private void DisableKiosk()

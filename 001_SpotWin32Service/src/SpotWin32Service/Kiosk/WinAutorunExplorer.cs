@@ -57,16 +57,16 @@ public class WinAutorunExplorer : IWinAutorunExplorer
             var savedValue = LoadSavedRef();
             var currentValue = _registryKey.GetValue(REG_DRIVE_KEY, REG_KEY_DEFAULT);
             if (currentValue == null) return true;
-            var currentValueIsKioskOne = currentValue.ToString();
+            var currentValueText = currentValue.ToString();
             // Restores only while the value is still the kiosk one; any other current value is
             // left untouched and only the saved file is dropped.
-            if (currentValueIsKioskOne == REG_KEY_VALUE.ToString())
+            if (currentValueText == REG_KEY_VALUE.ToString())
             {
-                if (savedValue.ToString() != currentValueIsKioskOne)
+                if (savedValue != currentValueText)
                 {
                     // An empty result, from a missing or unreadable file, or the marker means
                     // there was no prior value, so the value is deleted.
-                    if (savedValue.ToString() == "" || savedValue == NO_VALUE)
+                    if (savedValue == "" || savedValue == NO_VALUE)
                     {
                         _log.Debug("Delete registry key");
                         _registryKey.DeleteValue(REG_DRIVE_KEY, false);

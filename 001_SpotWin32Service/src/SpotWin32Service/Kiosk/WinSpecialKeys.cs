@@ -26,13 +26,13 @@ public class WinSpecialKeys : IWinSpecialKeys
 
     private readonly ILogger _log = Log.ForContext<WinSpecialKeys>();
 
-    public WinSpecialKeys(IRegistryKeyFactory _registryFactory, IKeyMapper keyMapper)
+    public WinSpecialKeys(IRegistryKeyFactory registryFactory, IKeyMapper keyMapper)
     {
         // If this fails, _registryKey stays null and later Enable and Disable calls return false
         // from their catch blocks.
         try
         {
-            _registryKey = _registryFactory.GetHKLocalMachine().CreateOrOpenSubKey(REG_KEY, true);
+            _registryKey = registryFactory.GetHKLocalMachine().CreateOrOpenSubKey(REG_KEY, true);
 
             // Five mappings produce a 36-byte value.
             keyMapper.Add(KeyMapper.Key.WinLeft, KeyMapper.Key.Disable);

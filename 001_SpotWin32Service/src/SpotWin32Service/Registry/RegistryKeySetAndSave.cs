@@ -30,12 +30,12 @@ namespace SpotWin32Service.Registry
         private readonly string _savedRefPath;
 
         /// <summary>
-        /// _sid holds the interactive user's SID as last looked up, and _tmpSid/_username cache
+        /// _sid holds the interactive user's SID as last looked up, and _namedUserSid/_username cache
         /// the last named user looked up.
         /// </summary>
         private string _sid = "";
         private string _username = "";
-        private string _tmpSid = "";
+        private string _namedUserSid = "";
 
         public const uint HKEY_USERS = 0x80000003;
         /// <summary>
@@ -111,15 +111,15 @@ namespace SpotWin32Service.Registry
 
                     // Set and Unset unload the hive after each call, so only the SID is cached and
                     // the hive is loaded again for every call.
-                    if (userName != _username || _tmpSid == "")
+                    if (userName != _username || _namedUserSid == "")
                     {
-                        _tmpSid = _queryWindowsObjects.GetSidByUserName(userName);
+                        _namedUserSid = _queryWindowsObjects.GetSidByUserName(userName);
                         _username = userName;
-                        _log.Debug("Setting sid and username to " + _tmpSid + " : " + _username);
+                        _log.Debug("Setting sid and username to " + _namedUserSid + " : " + _username);
                     }
 
-                    LoadRegistry(_tmpSid, _username);
-                    return _tmpSid;
+                    LoadRegistry(_namedUserSid, _username);
+                    return _namedUserSid;
                 }
                 catch (Exception ex)
                 {
@@ -135,7 +135,7 @@ namespace SpotWin32Service.Registry
         {
             _log.Debug($"Set key value path: {path}, key: {key}, value: {value}, userName: {userName}, local: {local}");
 
-            IRegistryKey wk = null;
+            IRegistryKey registryKey = null;
             string userKey = "";
 
             try
@@ -143,7 +143,7 @@ namespace SpotWin32Service.Registry
                 if (local)
                 {
                     var machine = _registryFactory.GetHKLocalMachine();
-                    wk = shouldCreatePath ? machine.CreateOrOpenSubKey(path, true) : machine.OpenSubKey(path, true);
+                    registryKey = shouldCreatePath ? machine.CreateOrOpenSubKey(path, true) : machine.OpenSubKey(path, true);
                 }
                 else
                 {
@@ -151,20 +151,20 @@ namespace SpotWin32Service.Registry
                     // block below also unloads that user's live hive. REG UNLOAD on a hive that is
                     // in use normally just fails.
                     userKey = GetSid(userName);
-                    var path1 = userKey + @"\" + path;
+                    var userPath = userKey + @"\" + path;
 
-                    var key1 = _registryFactory.GetHKUsers();
+                    var users = _registryFactory.GetHKUsers();
 
                     try
                     {
-                        // If this fails, or shouldCreatePath is false and the key is absent, wk
-                        // stays null and the inner block below throws a null reference, which is
-                        // caught and logged, so nothing is written.
-                        wk = shouldCreatePath ? key1.CreateOrOpenSubKey(path1, true) : key1.OpenSubKey(path1, true);
+                        // If this fails, or shouldCreatePath is false and the key is absent,
+                        // registryKey stays null and the inner block below throws a null
+                        // reference, which is caught and logged, so nothing is written.
+                        registryKey = shouldCreatePath ? users.CreateOrOpenSubKey(userPath, true) : users.OpenSubKey(userPath, true);
                     }
                     catch (Exception ex)
                     {
-                        _log.Error(ex, "Error creating sub key " + path1 + " error: " + ex.Message);
+                        _log.Error(ex, "Error creating sub key " + userPath + " error: " + ex.Message);
                     }
                 }
 
@@ -176,16 +176,16 @@ namespace SpotWin32Service.Registry
                     // name share one file.
                     if (userName == "")
                     {
-                        var o = wk.GetValue(key, "");
+                        var currentValue = registryKey.GetValue(key, "");
                         var pathref = _savedRefPath + "\\" + key;
                         if (LoadSavedRef(pathref) == "")
                         {
-                            _log.Debug($"Save current registry value {o}");
-                            SaveCurrentRef(o != null && o.ToString() != "" ? o.ToString() : NO_VALUE, pathref);
+                            _log.Debug($"Save current registry value {currentValue}");
+                            SaveCurrentRef(currentValue != null && currentValue.ToString() != "" ? currentValue.ToString() : NO_VALUE, pathref);
                         }
                     }
 
-                    wk.SetValue(key, value);
+                    registryKey.SetValue(key, value);
                 }
                 catch (Exception ex)
                 {
@@ -211,55 +211,55 @@ namespace SpotWin32Service.Registry
         {
             _log.Debug($"Unset key value path: {path}, key: {key}, defaultValue:, {defaultValue}, userName: {userName}, local: {local}");
 
-            IRegistryKey wk = null;
+            IRegistryKey registryKey = null;
             string userKey = "";
 
             try
             {
                 if (local)
                 {
-                    wk = _registryFactory.GetHKLocalMachine().CreateOrOpenSubKey(path, true);
+                    registryKey = _registryFactory.GetHKLocalMachine().CreateOrOpenSubKey(path, true);
                 }
                 else
                 {
                     userKey = GetSid(userName);
-                    var path1 = userKey + @"\" + path;
-                    wk = _registryFactory.GetHKUsers().CreateOrOpenSubKey(path1, true);
+                    var userPath = userKey + @"\" + path;
+                    registryKey = _registryFactory.GetHKUsers().CreateOrOpenSubKey(userPath, true);
                 }
 
                 var pathref = _savedRefPath + "\\" + key;
 
                 try
                 {
-                    var seValue = LoadSavedRef(pathref);
-                    // Because a default is passed, o is null only when the default itself is null.
-                    // A missing value therefore compares as defaultValue.
-                    var o = wk.GetValue(key, defaultValue);
+                    var savedValue = LoadSavedRef(pathref);
+                    // Because a default is passed, currentValue is null only when the default
+                    // itself is null. A missing value therefore compares as defaultValue.
+                    var currentValue = registryKey.GetValue(key, defaultValue);
 
-                    if (o == null)
+                    if (currentValue == null)
                     {
                         _log.Debug("Unset nothing to clear");
                         return;
                     }
 
-                    var eValue = o.ToString();
+                    var currentValueText = currentValue.ToString();
 
-                    if (eValue == value.ToString() && seValue.ToString() != eValue)
+                    if (currentValueText == value.ToString() && savedValue != currentValueText)
                     {
-                        if (seValue.ToString() == "" || seValue == NO_VALUE)
+                        if (savedValue == "" || savedValue == NO_VALUE)
                         {
-                            wk.DeleteValue(key, false);
+                            registryKey.DeleteValue(key, false);
                         }
                         else
                         {
-                            int s = defaultValue;
+                            int savedNumber = defaultValue;
                             // An unparsable saved text falls back to defaultValue.
-                            if (!int.TryParse(seValue, out s))
+                            if (!int.TryParse(savedValue, out savedNumber))
                             {
-                                s = defaultValue;
+                                savedNumber = defaultValue;
                             }
 
-                            wk.SetValue(key, s);
+                            registryKey.SetValue(key, savedNumber);
                         }
                     }
 
@@ -388,8 +388,8 @@ namespace SpotWin32Service.Registry
 
                 foreach (var hive in hkeyUsers.GetSubKeyNames())
                 {
-                    SpotWin32Service.Helpers.ISecurityIdentifierWrapper sid = GetSecurityIdentifier(hive);
-                    if (sid != null && !IsWellKnownSid(sid) && !UserWithSidExits(hive))
+                    ISecurityIdentifierWrapper sid = GetSecurityIdentifier(hive);
+                    if (sid != null && !IsWellKnownSid(sid) && !UserWithSidExists(hive))
                     {
                         UnloadRegistry(hive);
                     }
@@ -438,7 +438,7 @@ namespace SpotWin32Service.Registry
                 {
                     if (IsHiveAProfileUser(hive))
                     {
-                        var user = GetUserNameAssociatedToHive(hive);
+                        var user = GetProfilePathAssociatedToHive(hive);
 
                         if (!string.IsNullOrEmpty(user))
                         {
@@ -480,7 +480,7 @@ namespace SpotWin32Service.Registry
 
         private bool IsHiveAssociatedToUserName(string hive, string username)
         {
-            var profilePath = GetUserNameAssociatedToHive(hive);
+            var profilePath = GetProfilePathAssociatedToHive(hive);
 
             return !string.IsNullOrEmpty(profilePath) && username.Equals(GetUsernameFromProfilePath(profilePath));
         }
@@ -493,16 +493,15 @@ namespace SpotWin32Service.Registry
         }
 
         /// <summary>
-        /// Returns the profile path, despite the name. Callers take its last segment as the
-        /// username.
+        /// Callers take the profile path's last segment as the username.
         /// </summary>
-        private string GetUserNameAssociatedToHive(string hive)
+        private string GetProfilePathAssociatedToHive(string hive)
         {
             var filePath = _registryFactory.GetHKLocalMachine().OpenSubKey(PROFILE_LIST_REGISTRY + "\\" + hive, true).GetValue("ProfileImagePath", string.Empty) as string;
             return filePath != null ? filePath : string.Empty;
         }
 
-        private SpotWin32Service.Helpers.ISecurityIdentifierWrapper GetSecurityIdentifier(string sid)
+        private ISecurityIdentifierWrapper GetSecurityIdentifier(string sid)
         {
             try
             {
@@ -514,7 +513,7 @@ namespace SpotWin32Service.Registry
             }
         }
         
-        private bool IsWellKnownSid(SpotWin32Service.Helpers.ISecurityIdentifierWrapper sid)
+        private bool IsWellKnownSid(ISecurityIdentifierWrapper sid)
         {
             // Tries every WellKnownSidType. Any match excludes the hive from unloading.
             foreach (WellKnownSidType sidType in Enum.GetValues(typeof(WellKnownSidType)))
@@ -527,7 +526,7 @@ namespace SpotWin32Service.Registry
             return false;
         }
 
-        private bool UserWithSidExits(string sid)
+        private bool UserWithSidExists(string sid)
         {
             var username = _queryWindowsObjects.GetUserNameBySid(sid);
             var userFolder = WinUserProfile.GetAllUsersFolder() + "\\" + username;

@@ -272,9 +272,8 @@ namespace Spot.Common.Win32
         #region Users and groups
         public List<string> GetAdminUsersList()
         {
-            string admingrouplocalizedname = GetAdminGroupLocalizedName();
             List<string> users = new List<string>();
-            GetGroupUsersList(admingrouplocalizedname, users);
+            GetGroupUsersList(GetAdminGroupLocalizedName(), users);
             return users;
         }
 
@@ -284,8 +283,7 @@ namespace Spot.Common.Win32
         /// </summary>
         private string GetAdminGroupLocalizedName()
         {
-            var groupnamelocalized = GetGroupNameBySID(ADMIN_GROUP_SID);
-            return groupnamelocalized;
+            return GetGroupNameBySID(ADMIN_GROUP_SID);
         }
 
         public string GetGroupNameBySID(string sid)

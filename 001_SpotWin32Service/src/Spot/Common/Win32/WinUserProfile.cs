@@ -28,10 +28,10 @@ namespace Spot.Common.Win32
             {
                 // This known-folder GUID is passed with a null token, so the path is resolved for
                 // the default rather than for a particular user.
-                SHGetKnownFolderPath(new Guid("0762D272-C50A-4BB0-A382-697DCD729B80"), 0, IntPtr.Zero, out nint winDir);
+                SHGetKnownFolderPath(new Guid("0762D272-C50A-4BB0-A382-697DCD729B80"), 0, IntPtr.Zero, out nint usersFolder);
                 // The shell allocates the returned string, and it must be released with
                 // FreeCoTaskMem after it has been copied.
-                string path = Marshal.PtrToStringUni(winDir); Marshal.FreeCoTaskMem(winDir);
+                string path = Marshal.PtrToStringUni(usersFolder); Marshal.FreeCoTaskMem(usersFolder);
                 return path;
             }
             catch
