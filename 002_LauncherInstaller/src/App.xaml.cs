@@ -273,14 +273,14 @@ namespace LauncherInstaller
 
 		private async Task QuietInstall(Parameters parameters)
 		{
-			var isInstallationRightResult = await InstallProcess.Install(
+			var exitCode = await InstallProcess.Install(
 				true,
 				parameters.GetSettingsFilePath(),
 				parameters.HasNoOnboardingArg,
 				true,
 				parameters.HasAllUsersArg);
 
-			ShutdownWithExitCode(isInstallationRightResult);
+			ShutdownWithExitCode(exitCode);
 		}
 
 		private void ShutdownWithExitCode(int exitCode)

@@ -156,9 +156,7 @@ namespace LauncherInstaller
 				// unelevated start is asked for.
 				if (unelevated && !DecoupledInstaller.IsDecoupledInstaller)
 				{
-					var exit = StartUnelevatedProcess(subprocess, parameters);
-
-					return (int)exit;
+					return (int)StartUnelevatedProcess(subprocess, parameters);
 				}
 
 				using var process = Process.Start(new ProcessStartInfo

@@ -41,7 +41,7 @@ namespace LauncherInstaller
         public async Task<int> Install(bool launchOnSuccess, string settingsFilePath, bool noOnboarding, bool silent, bool allUsers)
         {
             int returnValue = 0;
-            InstallersCommonClasses.InstallStepPlan plan = SilentInstallDecision.Plan(BaseProcess.CurrentInstallContext, silent, allUsers);
+            InstallStepPlan plan = SilentInstallDecision.Plan(BaseProcess.CurrentInstallContext, silent, allUsers);
 
             try
             {
@@ -139,7 +139,7 @@ namespace LauncherInstaller
             return returnValue;
         }
 
-        private static void WriteInstallSummary(int returnValue, InstallersCommonClasses.InstallStepPlan plan)
+        private static void WriteInstallSummary(int returnValue, InstallStepPlan plan)
         {
             StringBuilder steps = new StringBuilder();
             steps.Append(plan.RunServiceInstall ? "service=run" : "service=skipped");
@@ -167,7 +167,7 @@ namespace LauncherInstaller
             }
         }
 
-        private async Task InstallService(InstallersCommonClasses.InstallStepPlan plan)
+        private async Task InstallService(InstallStepPlan plan)
         {
             if (DecoupledInstaller.IsDecoupledInstallerApp)
             {
@@ -176,8 +176,8 @@ namespace LauncherInstaller
 
             // The service installer's sideload restore is run here before installing the service.
             // If it fails, the service install is aborted with exit code 1.
-            bool setSideloadMode = await RestoreSideloadModeFromServiceInstaller();
-            if (!setSideloadMode)
+            bool sideloadModeRestored = await RestoreSideloadModeFromServiceInstaller();
+            if (!sideloadModeRestored)
             {
                 WriteLog("Error installing service", true);
                 throw new Exception();
@@ -603,7 +603,7 @@ namespace LauncherInstaller
             {
                 // The arguments are the kiosk flag as a boolean and the quoted KioskStarter path.
                 // For example: launchApp True "<service path>\KioskStarter.exe".
-                var arg = $"{"launchApp"} {Convert.ToBoolean(App.KioskMode)} \"{KIOSKSTARTER_FULL_PATH}\"";
+                var arg = $"launchApp {Convert.ToBoolean(App.KioskMode)} \"{KIOSKSTARTER_FULL_PATH}\"";
                 return LaunchSubprocess(BaseProcess.PACKAGE_INSTALLER_FILE_NAME, arg, true);
             });
 

@@ -112,9 +112,9 @@ namespace LauncherInstaller
 
 			var result = await Task.Run(() =>
 			{
-				const bool notElevated = true;
+				const bool unelevated = true;
 
-				return LaunchSubprocess(PACKAGE_INSTALLER_FILE_NAME, "uninstall", notElevated);
+				return LaunchSubprocess(PACKAGE_INSTALLER_FILE_NAME, "uninstall", unelevated);
 			});
 
 			if (result != 0)
@@ -178,9 +178,9 @@ namespace LauncherInstaller
 			{
 				// The value passed is false, so this helper is started with the installer's own
 				// rights.
-				const bool elevated = false;
+				const bool unelevated = false;
 
-				return LaunchSubprocess(PACKAGE_INSTALLER_FILE_NAME, "deprovision", elevated);
+				return LaunchSubprocess(PACKAGE_INSTALLER_FILE_NAME, "deprovision", unelevated);
 			});
 
 			if (result != 0)
@@ -205,11 +205,11 @@ namespace LauncherInstaller
 
 			var result = await Task.Run(() =>
 			{
-				// Despite the name, the value passed is false, so the service helper runs with the
-				// installer's own rights.
-				const bool notElevated = false;
+				// The value passed is false, so the service helper runs with the installer's own
+				// rights.
+				const bool unelevated = false;
 
-				return LaunchSubprocess(SERVICE_INSTALLER_FILE_NAME, "uninstall", notElevated);
+				return LaunchSubprocess(SERVICE_INSTALLER_FILE_NAME, "uninstall", unelevated);
 			});
 
 			if (result != 0)

@@ -63,8 +63,7 @@ namespace LauncherInstaller
 		{
 			// The comparison result of zero or less is read as the installed package being equal
 			// to or newer than this one.
-			var result = await App.InstallProcess.ComparePackageVersion() <= 0;
-			return result;
+			return await App.InstallProcess.ComparePackageVersion() <= 0;
 		}
 
 		private static bool IsPackageInstalled()
@@ -72,8 +71,7 @@ namespace LauncherInstaller
 			try
 			{
 				var appPackage = InstallersCommonClasses.PackageUtils.GetAppPackage(new InstallersCommonClasses.Logs(BaseProcess.Logger));
-				bool res = appPackage != null;
-				return res;
+				return appPackage != null;
 			}
 			catch (Exception)
 			{
