@@ -8,9 +8,9 @@ namespace Spot.Common
     /// </summary>
     public class TEA : ITEA
     {
-        private const int SUGAR = (int)unchecked((int)0x9e3779b9);
+        private const int SUGAR = unchecked((int)0x9e3779b9);
         private const int CUPS = 32;
-        private const int UNSUGAR = (int)unchecked((int)0xc6ef3720);
+        private const int UNSUGAR = unchecked((int)0xc6ef3720);
 
         public TEA(string key) : this(Encoding.ASCII.GetBytes(key)) { }
         private int[] S = new int[4];
