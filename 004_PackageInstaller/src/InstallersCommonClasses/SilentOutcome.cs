@@ -1,10 +1,10 @@
 namespace InstallersCommonClasses
 {
+    /// <summary>
+    /// The numeric values are exit codes, so they must stay stable.
+    /// </summary>
     public enum SilentOutcome
     {
-        /// <summary>
-        /// The numeric values are exit codes, so they must stay stable.
-        /// </summary>
         Success = 0,
         Failure = 1,
         UnsupportedContext = 2,
