@@ -113,13 +113,13 @@ namespace KioskStarter
                 // Only the primary screen's window runs the starter, so the starter never runs
                 // more than once.
                 bool mustRunStarterOnThisScreen = mustRunStarter && screen.Primary;
-                var splashView = _mainWindowFactory.Create(mustRunStarterOnThisScreen, _justRunLauncher, _splashScreen);
-                PlaceWindow(splashView, screen);
-                splashView.Show();
+                var window = _mainWindowFactory.Create(mustRunStarterOnThisScreen, _justRunLauncher, _splashScreen);
+                PlaceWindow(window, screen);
+                window.Show();
                 // Maximizing after Show, once placed on the screen's bounds, makes the window fill
                 // that display.
-                splashView.WindowState = WindowState.Maximized;
-                return splashView;
+                window.WindowState = WindowState.Maximized;
+                return window;
             }
             catch (Exception e)
             {

@@ -35,11 +35,11 @@ namespace KioskStarter
         {
         }
 
-        public Processes(ISystemProcesses systemProcesses, IRegistry registry, ISystemDirectory systemFile)
+        public Processes(ISystemProcesses systemProcesses, IRegistry registry, ISystemDirectory systemDirectory)
         {
             _systemProcesses = systemProcesses;
             _registry = registry;
-            _systemDirectory = systemFile;
+            _systemDirectory = systemDirectory;
         }
 
         public void StartUserInit()
@@ -182,8 +182,8 @@ namespace KioskStarter
                 {
                     if (p.Id.Name == packageName)
                     {
-                        var temp = p.Id.Version;
-                        return new Version(temp.Major, temp.Minor, temp.Build, temp.Revision);
+                        var version = p.Id.Version;
+                        return new Version(version.Major, version.Minor, version.Build, version.Revision);
                     }
                 }
             }

@@ -24,12 +24,12 @@ public class SplashScreen(IProcesses processes, IFormWrapperFactory splashFormFa
     private Timer _checkerTimer = null;
     private string _logoPath;
     private string _color;
-    private readonly object _closeSplashScreensLock = new();
-
     // Async closes overlap (OnLauncherExit / explicit DisableKiosk / the splash timer can all
     // enter CloseSplashScreens concurrently), and _splashForms is an un-synchronized List that
     // every close path also Clears + invokes OnSplashScreenClosed on. Serialize closes so the
     // list is never mutated concurrently.
+    private readonly object _closeSplashScreensLock = new();
+
     private Serilog.ILogger Log => Serilog.Log.ForContext<SplashScreen>();
 
     public SplashScreen() : this(new Processes(), new FormWrapperFactory(),
@@ -198,7 +198,7 @@ public class SplashScreen(IProcesses processes, IFormWrapperFactory splashFormFa
                 extension = "@4x";
             }
 
-            _logoPath = AppDomain.CurrentDomain.BaseDirectory + "\\" + modelName + "_splash_logo" + extension + ".png"; ;
+            _logoPath = AppDomain.CurrentDomain.BaseDirectory + "\\" + modelName + "_splash_logo" + extension + ".png";
         }
         catch (Exception ex)
         {
