@@ -9,7 +9,7 @@ namespace InstallersCommonClasses
     /// </summary>
     public class DeviceLicenseRegistryCleanup
     {
-        private const string LauncherFullSubKey = $"SOFTWARE\\GartaNexTechnologies\\Launcher";
+        private const string LauncherFullSubKey = "SOFTWARE\\GartaNexTechnologies\\Launcher";
 
         public static readonly string[] DeviceValueNames = { "DeviceLicense", "DeviceSpot", "DevicePin", "DeviceOnboardingCompleted" };
 

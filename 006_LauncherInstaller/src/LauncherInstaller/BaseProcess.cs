@@ -23,7 +23,7 @@ namespace LauncherInstaller
         /// relaunch from temp.
         /// </summary>
         public static readonly string SERVICE_INSTALL_PATH = $@"{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)}\DisplayNoteTechnologies\Launcher";
-        public static readonly string SERVICE_FULL_PATH = $@"{SERVICE_INSTALL_PATH}\{"SpotWin32Service.exe"}";
+        public static readonly string SERVICE_FULL_PATH = $@"{SERVICE_INSTALL_PATH}\SpotWin32Service.exe";
         
         public static readonly string UNINSTALLER_FILE_NAME = "Uninstaller.exe";
         public static readonly string PACKAGE_INSTALLER_FILE_NAME = "PackageInstaller.exe";

@@ -10,14 +10,14 @@ namespace LauncherInstaller
     /// </summary>
     internal static class DecoupledInstaller
     {
-        private const string AppPreffix = "02_LauncherInstaller_app_";
-        private const string ServicePreffix = "01_LauncherInstaller_service_";
+        private const string AppPrefix = "02_LauncherInstaller_app_";
+        private const string ServicePrefix = "01_LauncherInstaller_service_";
 
         private static readonly string ProcessName = Process.GetCurrentProcess().ProcessName;
 
-        public static readonly bool IsDecoupledInstallerApp = ProcessName.StartsWith(AppPreffix);
+        public static readonly bool IsDecoupledInstallerApp = ProcessName.StartsWith(AppPrefix);
 
-        public static readonly bool IsDecoupledInstallerService = ProcessName.StartsWith(ServicePreffix);
+        public static readonly bool IsDecoupledInstallerService = ProcessName.StartsWith(ServicePrefix);
 
         public static bool IsDecoupledInstaller => IsDecoupledInstallerApp || IsDecoupledInstallerService;
     }

@@ -40,7 +40,7 @@ namespace LauncherInstaller
         /// </summary>
         ProcessStartInfo IProcessEx.StartInfo { get => StartInfo; set => StartInfo = value; }
 
-        System.IO.StreamReader IProcessEx.StandardOutput => StandardOutput;
+        StreamReader IProcessEx.StandardOutput => StandardOutput;
 
         int IProcessEx.ExitCode => ExitCode;
 

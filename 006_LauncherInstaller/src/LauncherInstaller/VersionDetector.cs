@@ -72,9 +72,7 @@ namespace LauncherInstaller
             try
             {
                 InstallersCommonClasses.AppPackage packageInfo = InstallersCommonClasses.PackageUtils.GetAppPackage(new InstallersCommonClasses.Logs(BaseProcess.Logger));
-                bool appInstalled = packageInfo != null;
-
-                return appInstalled;
+                return packageInfo != null;
             }
             catch (Exception)
             {

@@ -38,7 +38,7 @@ namespace Spot.Sockets
         /// <param name="port">Port.</param>
         public void Connect(string host, int port)
         {
-            _socket.Connect(host, (int)port);
+            _socket.Connect(host, port);
         }
 
         public void Close()

@@ -229,14 +229,13 @@ namespace Spot.Sockets
                         break;
                     }
 
-                    ISocket ClientSocket = new SocketAdapter(null);
                     // The Accept() method blocks the calling thread until a connection is pending
-                    ClientSocket = ServerSocket.Accept();
-                    log.Debug("New client connected: {ClientSocket}", ClientSocket);
+                    ISocket clientSocket = ServerSocket.Accept();
+                    log.Debug("New client connected: {ClientSocket}", clientSocket);
 
                     // Disable Nagle's algorithm
-                    ClientSocket.NoDelay = true;
-                    PeerThreadFactory.GetPeerThread(log, ClientSocket, LocalPeerId, this).Start();
+                    clientSocket.NoDelay = true;
+                    PeerThreadFactory.GetPeerThread(log, clientSocket, LocalPeerId, this).Start();
                 }
             }
             catch (Exception e)
