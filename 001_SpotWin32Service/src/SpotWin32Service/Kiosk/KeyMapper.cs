@@ -83,16 +83,16 @@ namespace SpotWin32Service.Kiosk
             foreach (var keymap in Mapping)
             {
                 //Target scancode value
-                string[] str = keymap.Value.Split(',');
+                string[] target = keymap.Value.Split(',');
                 // Each entry is target then source, two bytes each, in the order the strings hold
                 // them ("5b,e0" gives 0x5B then 0xE0).
-                items[i] = Convert.ToByte(str[0], 16);
-                items[i + 1] = Convert.ToByte(str[1], 16);
+                items[i] = Convert.ToByte(target[0], 16);
+                items[i + 1] = Convert.ToByte(target[1], 16);
 
                 //Source scancode value
-                var str2 = keymap.Key.Split(',');
-                items[i + 2] = Convert.ToByte(str2[0], 16);
-                items[i + 3] = Convert.ToByte(str2[1], 16);
+                var source = keymap.Key.Split(',');
+                items[i + 2] = Convert.ToByte(source[0], 16);
+                items[i + 3] = Convert.ToByte(source[1], 16);
 
                 i += 4;
             }

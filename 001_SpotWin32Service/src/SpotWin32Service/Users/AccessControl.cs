@@ -52,10 +52,10 @@ namespace SpotWin32Service.Users
 
         private void AddAccessControlAllowFullControl(DirectoryInfo dInfo)
         {
-            using WindowsIdentity wInfo = WindowsIdentity.GetCurrent();
+            using WindowsIdentity identity = WindowsIdentity.GetCurrent();
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
-            dSecurity.SetOwner(wInfo.User);
-            dSecurity.AddAccessRule(new FileSystemAccessRule(wInfo.Name, FileSystemRights.FullControl, AccessControlType.Allow));
+            dSecurity.SetOwner(identity.User);
+            dSecurity.AddAccessRule(new FileSystemAccessRule(identity.Name, FileSystemRights.FullControl, AccessControlType.Allow));
             dInfo.SetAccessControl(dSecurity);
         }
     }
