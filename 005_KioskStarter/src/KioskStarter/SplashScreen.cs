@@ -102,8 +102,8 @@ public class SplashScreen(IProcesses processes, IFormWrapperFactory splashFormFa
 
             if (secondaryScreen != null)
             {
-                var b = secondaryScreen.Bounds;
-                splash.SetPosition(b.X, b.Y);
+                var bounds = secondaryScreen.Bounds;
+                splash.SetPosition(bounds.X, bounds.Y);
             }
         }
 
