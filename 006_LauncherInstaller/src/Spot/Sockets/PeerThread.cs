@@ -299,8 +299,8 @@ namespace Spot.Sockets
             try
             {
                 await Task.Delay((int)(PINGER_TIMEOUT / 2), token).ConfigureAwait(false);
-                string s = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString();
-                SendPING(Encoding.ASCII.GetBytes(s));
+                string timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString();
+                SendPING(Encoding.ASCII.GetBytes(timestamp));
                 await Task.Delay((int)(PINGER_TIMEOUT / 2), token).ConfigureAwait(false);
 
                 if (!PingerPaused && !token.IsCancellationRequested)
